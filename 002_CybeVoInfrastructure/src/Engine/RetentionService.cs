@@ -83,9 +83,9 @@ public static class RetentionService
         // ChunksDeleted holds the unreferenced count even on a dry run, when nothing was actually
         // deleted.
         return new PruneResult(
-            SnapshotsConsidered: doomedIds.Count,
-            DeletedSnapshotIds: doomedIds,
-            ChunksTotal: total,
+            SnapshotsDeleted: doomedIds.Count,
+            SnapshotIdsDeleted: doomedIds,
+            ChunksScanned: total,
             ChunksDeleted: unreferenced,
             BytesReclaimed: reclaimed,
             DryRun: dryRun);

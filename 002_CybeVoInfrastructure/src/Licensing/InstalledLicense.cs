@@ -35,11 +35,11 @@ public static class InstalledLicense
     /// <remarks>
     /// A missing marker means there is nothing to restrict.
     /// </remarks>
-    public static ILicenseGate Load(string? appDirectory = null)
+    public static ILicenseGate Load(string? appDirectory = null, string? dataDirectory = null)
     {
         return Load(
             appDirectory ?? AppContext.BaseDirectory,
-            DefaultDataDirectory(),
+            dataDirectory ?? DefaultDataDirectory(),
             DateTime.UtcNow,
             writeStampIfMissing: true);
     }

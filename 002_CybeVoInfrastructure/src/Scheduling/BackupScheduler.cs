@@ -107,9 +107,9 @@ public sealed class BackupScheduler
                         job.Target,
                         job.SyncMode,
                         job.ConflictPolicy,
-                        progress: null,
-                        contributeSources: FileMirror.SplitSelection(job.ContributePaths),
-                        note: job.ContributeNote);
+                        current: null,
+                        contributePaths: FileMirror.SplitSelection(job.ContributePaths),
+                        contributeNote: job.ContributeNote);
                     // Sync runs go to history only. The returned list holds Backup results alone.
                     // A canceled mirror is recorded as not Ok, and its Remaining count goes into
                     // Skipped.

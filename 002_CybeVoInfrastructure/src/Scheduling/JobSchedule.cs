@@ -15,8 +15,6 @@ namespace CybeVo.Infrastructure.Scheduling;
 //   Hourly    -> one hour after the last run.
 //   DailyAt   -> TimeOfDayMinutes, any day. The normal choice.
 //   WeeklyOn  -> TimeOfDayMinutes on the days DaysMask names.
-public enum ScheduleKind { Interval = 0, Hourly = 1, DailyAt = 2, WeeklyOn = 3 }
-
 /// <summary>
 /// The defaults match a job with no Schedule: an interval of 1440 minutes.
 /// </summary>

@@ -6,11 +6,6 @@ namespace CybeVo.Infrastructure.Scheduling;
 // CybeVo has no email server and no notification service. A
 // failure is appended as one tab-separated line to a log beside the
 // jobs file: C:\ProgramData\CybeVo\failures.log by default.
-public interface INotifier
-{
-    void NotifyFailure(RunRecord record);
-}
-
 public sealed class FileNotifier : INotifier
 {
     private readonly string _file;
