@@ -57,8 +57,8 @@ public static class HistoryList
         {
             // For 12 files this reads "Finished → id (12 file(s))", or "Finished (12 file(s))"
             // with no snapshot id; a blank error falls back to "the job failed".
-            var result = service.Success
-                ? $"Finished{(string.IsNullOrEmpty(service.SnapshotId) ? "" : " → " + service.SnapshotId)} ({service.FilesConsidered} file(s))"
+            var result = service.Ok
+                ? $"Finished{(string.IsNullOrEmpty(service.SnapshotId) ? "" : " → " + service.SnapshotId)} ({service.FilesScanned} file(s))"
                 : "Error: " + (string.IsNullOrWhiteSpace(service.Error) ? "the job failed" : service.Error);
 
             // Service records carry no id, so one is built from finish ticks and job name; two
@@ -68,7 +68,7 @@ public static class HistoryList
                 ServiceLog,
                 service.JobName,
                 result,
-                service.Success ? "finished" : "failed",
+                service.Ok ? "finished" : "failed",
                 service.FinishedUtc,
                 "",
                 "",
@@ -96,7 +96,7 @@ public static class HistoryList
             return "No run yet";
         }
 
-        return last.Success ? "Succeeded" : "Failed";
+        return last.Ok ? "Succeeded" : "Failed";
     }
 
     /// <summary>Short name for a window task, for the "what happened" column.</summary>

@@ -27,7 +27,7 @@ public sealed class JobsViewModel : ViewModelBase
     /// Only the kind gets an explicit default; the other choices start at their enum's default
     /// value.
     /// </summary>
-    private JobKind _newKind = JobKind.FolderBackup;
+    private JobKind _newKind = JobKind.Backup;
     private SyncMode _newSyncMode;
     private ConflictPolicy _newConflictPolicy;
     private bool _newVerifyAfterBackup;
@@ -259,13 +259,13 @@ public sealed class JobsViewModel : ViewModelBase
 
         // Checks run in order (fields, Echo acknowledgement, Contribute paths), and the first one
         // that fails saves nothing.
-        if (NewKind == JobKind.SyncFolders && NewSyncMode == SyncMode.Echo && !NewEchoAcknowledged)
+        if (NewKind == JobKind.Sync && NewSyncMode == SyncMode.Echo && !NewEchoAcknowledged)
         {
             Status = "Check the box. Echo deletes destination files that are not in the source.";
             return;
         }
 
-        if (NewKind == JobKind.SyncFolders && NewSyncMode == SyncMode.Contribute
+        if (NewKind == JobKind.Sync && NewSyncMode == SyncMode.Contribute
             && string.IsNullOrWhiteSpace(NewContributePaths))
         {
             Status = "A Contribute schedule needs at least one path.";
@@ -289,7 +289,7 @@ public sealed class JobsViewModel : ViewModelBase
             SyncMode = NewSyncMode,
             ConflictPolicy = NewConflictPolicy,
             VerifyAfterBackup = NewVerifyAfterBackup,
-            UseVss = NewUseVss && NewKind == JobKind.FolderBackup
+            UseVss = NewUseVss && NewKind == JobKind.Backup
         });
         _store.Save(jobs);
 

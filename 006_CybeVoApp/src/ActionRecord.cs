@@ -1,0 +1,18 @@
+namespace CybeVo.App;
+
+/// <summary>A run started in the window: what it was asked to do and how it ended.</summary>
+public sealed record ActionRecord(string Id, ActionChoices Choices, string Result, string Outcome, DateTime FinishedUtc);
+
+/// <summary>The choices one run used, as text, so it can be shown, repeated or scheduled.</summary>
+public sealed record ActionChoices
+{
+    /// <summary>backup-folder, backup-disk, restore-folder, restore-disk, sync, verify or restore-browser.</summary>
+    public string Task { get; init; } = "";
+
+    public string? Source { get; init; }
+
+    public string? Destination { get; init; }
+
+    /// <summary>The sync mode's name (Mirror, Echo, TwoWay, Contribute); empty for other tasks.</summary>
+    public string? SyncMode { get; init; }
+}
