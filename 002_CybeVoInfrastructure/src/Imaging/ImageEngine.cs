@@ -23,7 +23,7 @@ public sealed class ImageEngine : IImageEngine
         _images = images ?? throw new ArgumentNullException(nameof(images));
     }
 
-    public VolumeImageResult Image(IVolumeSource source, CancellationToken cancellationToken = default)
+    public VolumeImageResult Image(IVolumeSource source, CancellationToken cancellationToken = default, IProgress<long>? progress = null)
     {
         ArgumentNullException.ThrowIfNull(source);
         var sw = Stopwatch.StartNew();
@@ -44,6 +44,7 @@ public sealed class ImageEngine : IImageEngine
                 }
                 hashes.Add(hash);
                 total += block.Length;
+                progress?.Report(total);
             }
         }
 

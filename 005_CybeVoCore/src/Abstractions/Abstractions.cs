@@ -89,7 +89,8 @@ public interface IImageCatalog
 
 public interface IImageEngine
 {
-    VolumeImageResult Image(IVolumeSource source, CancellationToken cancellationToken = default);
+    /// <summary>Progress reports the bytes read so far, as RestoreImage reports the bytes written.</summary>
+    VolumeImageResult Image(IVolumeSource source, CancellationToken cancellationToken = default, IProgress<long>? progress = null);
 
     /// <summary>
     /// Unlike the other methods, progress follows the cancellation token, so named arguments avoid
