@@ -43,7 +43,12 @@ public sealed partial class MainViewModel : ViewModelBase
 
     /// <param name="settings">Where settings (and, beside them, favourites) are kept; null for the user's own.</param>
     /// <param name="sandbox">The self-test session: nothing is read from or written to a disk device.</param>
-    public MainViewModel(SettingsStore? settings = null, bool sandbox = false)
+    /// <param name="listDisks">Lists the disks; null for PowerShell's list on Windows and none elsewhere.</param>
+    /// <param name="openDiskSource">Opens disk N for reading; null for the raw device.</param>
+    /// <param name="openDiskTarget">Opens disk N for writing an image back; null for the raw device.</param>
+    public MainViewModel(SettingsStore? settings = null, bool sandbox = false,
+        Func<IReadOnlyList<DiskRow>>? listDisks = null, Func<int, IVolumeSource>? openDiskSource = null,
+        Func<int, IVolumeTarget>? openDiskTarget = null)
     {
         _settingsStore = settings ?? new SettingsStore();
         _favoritesFile = Path.Combine(Path.GetDirectoryName(_settingsStore.FilePath)!, "favorites.json");
@@ -65,6 +70,9 @@ public sealed partial class MainViewModel : ViewModelBase
         _conflictPolicy = Enum.TryParse<ConflictPolicy>(_settings.ConflictPolicy, out var policy) ? policy : ConflictPolicy.NewerWins;
         _contributePaths = _settings.ContributePaths;
         _contributeNote = _settings.ContributeNote;
+        _listDisks = listDisks ?? (OperatingSystem.IsWindows() ? ListWindowsDisks : null);
+        _openDiskSource = openDiskSource ?? (n => new Infrastructure.Imaging.RawDeviceVolumeSource(DiskDevice(n)));
+        _openDiskTarget = openDiskTarget ?? Infrastructure.Imaging.RawDeviceVolumeTarget.ForDisk;
     }
 
     // ---- the fields the page sends ----
