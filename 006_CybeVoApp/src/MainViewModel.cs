@@ -46,9 +46,10 @@ public sealed partial class MainViewModel : ViewModelBase
     /// <param name="listDisks">Lists the disks; null for PowerShell's list on Windows and none elsewhere.</param>
     /// <param name="openDiskSource">Opens disk N for reading; null for the raw device.</param>
     /// <param name="openDiskTarget">Opens disk N for writing an image back; null for the raw device.</param>
+    /// <param name="updateManifestUrl">The release manifest; null for <see cref="UpdateManifestUrl"/>.</param>
     public MainViewModel(SettingsStore? settings = null, bool sandbox = false,
         Func<IReadOnlyList<DiskRow>>? listDisks = null, Func<int, IVolumeSource>? openDiskSource = null,
-        Func<int, IVolumeTarget>? openDiskTarget = null)
+        Func<int, IVolumeTarget>? openDiskTarget = null, string? updateManifestUrl = null)
     {
         _settingsStore = settings ?? new SettingsStore();
         _favoritesFile = Path.Combine(Path.GetDirectoryName(_settingsStore.FilePath)!, "favorites.json");
@@ -73,6 +74,7 @@ public sealed partial class MainViewModel : ViewModelBase
         _listDisks = listDisks ?? (OperatingSystem.IsWindows() ? ListWindowsDisks : null);
         _openDiskSource = openDiskSource ?? (n => new Infrastructure.Imaging.RawDeviceVolumeSource(DiskDevice(n)));
         _openDiskTarget = openDiskTarget ?? Infrastructure.Imaging.RawDeviceVolumeTarget.ForDisk;
+        _updateManifestUrl = updateManifestUrl ?? UpdateManifestUrl;
     }
 
     // ---- the fields the page sends ----

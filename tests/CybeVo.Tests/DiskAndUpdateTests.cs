@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using CybeVo.App;
 using CybeVo.Core.Abstractions;
 using CybeVo.Infrastructure.Imaging;
@@ -127,6 +131,49 @@ public class DiskAndUpdateTests : IDisposable
         Assert.Empty(vm.History);
     }
 
+    [Fact]
+    public async Task Update_check_keeps_only_an_installer_that_matches_its_digest()
+    {
+        var installer = Encoding.UTF8.GetBytes("pretend installer");
+        var port = FreePort();
+        var manifest = "";
+        using var server = new HttpListener();
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                var context = await server.GetContextAsync();
+                var body = context.Request.Url!.AbsolutePath == "/releases.json" ? Encoding.UTF8.GetBytes(manifest) : installer;
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        string Release(string version, byte[] digestOf) =>
+            $$"""{"releases":[{"version":"{{version}}","channel":"stable","notes":"","url":"http://127.0.0.1:{{port}}/setup.exe","sha256":"{{Convert.ToHexString(SHA256.HashData(digestOf))}}"}]}""";
+        var vm = new MainViewModel(new SettingsStore(_dir["settings/settings.json"]), updateManifestUrl: $"http://127.0.0.1:{port}/releases.json");
+
+        manifest = Release("0.0.1", installer);
+        await vm.CheckForUpdatesAsync();
+        Assert.Equal("You have the newest version.", vm.Status);
+
+        manifest = Release("99.0", Encoding.UTF8.GetBytes("something else"));
+        await vm.CheckForUpdatesAsync();
+        Assert.Contains("refused", vm.Status);
+        Assert.Equal("", vm.ReadyInstallerPath);
+
+        manifest = Release("99.0", installer);
+        await vm.CheckForUpdatesAsync();
+        Assert.Contains("verified", vm.Status);
+        Assert.Equal(installer, File.ReadAllBytes(vm.ReadyInstallerPath));
+        Assert.StartsWith(_dir["settings"], vm.ReadyInstallerPath);
+
+        manifest = "not json";
+        await vm.CheckForUpdatesAsync();
+        Assert.StartsWith("Error: ", vm.Status);
+    }
+
     /// <summary>A disk with a part-sector tail, and a zeroed disk of the same size to restore onto.</summary>
     private (string Disk, string Copy, byte[] Bytes) StandIns()
     {
@@ -143,4 +190,13 @@ public class DiskAndUpdateTests : IDisposable
         {
             CanSeeDisks = true,
         };
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
 }
