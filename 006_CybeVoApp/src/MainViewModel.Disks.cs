@@ -1,6 +1,7 @@
 using CybeVo.Core.Abstractions;
 using CybeVo.Infrastructure;
 using CybeVo.Infrastructure.Imaging;
+using CybeVo.Infrastructure.Imaging.Vss;
 using CybeVo.Infrastructure.Repository;
 
 namespace CybeVo.App;
@@ -140,7 +141,7 @@ public sealed partial class MainViewModel
         }
     }
 
-    private static IReadOnlyList<DiskRow> ListWindowsDisks() => ParseDisks(PowerShellScript.Run(DiskScript));
+    private static IReadOnlyList<DiskRow> ListWindowsDisks() => ParseDisks(WmiFileShadow.RunPowerShell(DiskScript));
 
     /// <summary>Turns the disk script's KEY=value lines into rows; a DISK line starts each disk.</summary>
     public static DiskRow[] ParseDisks(string output)

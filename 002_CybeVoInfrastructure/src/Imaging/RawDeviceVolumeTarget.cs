@@ -55,7 +55,7 @@ public sealed class RawDeviceVolumeTarget : IVolumeTarget
     private void SetOffline(bool offline)
     {
         if (_diskNumber is { } n)
-            PowerShellScript.Run($"Set-Disk -Number {n} -IsOffline " + (offline ? "$true" : "$false"));
+            Vss.WmiFileShadow.RunPowerShell($"Set-Disk -Number {n} -IsOffline " + (offline ? "$true" : "$false"));
     }
 
     /// <summary>Gathers bytes into whole sectors and writes them at sector offsets.</summary>

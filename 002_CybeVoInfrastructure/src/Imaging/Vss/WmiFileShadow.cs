@@ -1,5 +1,6 @@
 namespace CybeVo.Infrastructure.Imaging.Vss;
 
+using System.Diagnostics;
 using System.IO;
 
 /// <summary>
@@ -31,7 +32,7 @@ public sealed class WmiFileShadow : IDisposable
         var full = Path.GetFullPath(sourceRoot);
         var volume = VssShadowText.NormalizeVolume(Path.GetPathRoot(full) ?? "");
 
-        var output = PowerShellScript.Run(CreateScript(volume));
+        var output = RunPowerShell(CreateScript(volume));
         var (id, device) = VssShadowText.ParseCreateOutput(output);
         // Both values are needed: Dispose deletes by the id, and the device builds ReadRoot.
         if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(device))
@@ -44,7 +45,7 @@ public sealed class WmiFileShadow : IDisposable
     {
         // Failures are swallowed; the delete script acts only if the id still exists, so a second
         // Dispose does nothing.
-        try { PowerShellScript.Run(DeleteScript(_shadowId)); }
+        try { RunPowerShell(DeleteScript(_shadowId)); }
         catch { /* best-effort — a leaked shadow is job hygiene, not an error */ }
     }
 
@@ -73,4 +74,38 @@ public sealed class WmiFileShadow : IDisposable
     /// Doubling ' is PowerShell's escape inside single quotes: X:\a'b becomes 'X:\a''b'.
     /// </summary>
     private static string PsQuote(string value) => (value ?? "").Replace("'", "''");
+
+    public static string RunPowerShell(string script)
+    {
+        var psi = new ProcessStartInfo
+        {
+            FileName = "powershell.exe",
+            Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command -",
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        using var p = Process.Start(psi) ?? throw new IOException("could not start powershell.exe");
+        p.StandardInput.Write(script);
+        // Closing input marks the end of the script; PowerShell does not run it before then.
+        p.StandardInput.Close();
+
+        // Both streams are drained before WaitForExit, since waiting first could stall on a full
+        // pipe.
+        var stdout = p.StandardOutput.ReadToEnd();
+        var stderr = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new IOException($"powershell exited {p.ExitCode}: {FirstLine(stderr)}");
+        return stdout;
+    }
+
+    private static string FirstLine(string text)
+    {
+        var t = (text ?? "").Trim();
+        var nl = t.IndexOfAny(['\r', '\n']);
+        return nl >= 0 ? t[..nl].Trim() : t;
+    }
 }

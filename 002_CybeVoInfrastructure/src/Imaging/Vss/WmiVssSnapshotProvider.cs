@@ -1,5 +1,6 @@
 namespace CybeVo.Infrastructure.Imaging.Vss;
 
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.Versioning;
 using CybeVo.Core.Abstractions;
@@ -27,7 +28,7 @@ public sealed class WmiVssSnapshotProvider : IVssSnapshotProvider
     {
         // Gives the "X:\" form passed to Win32_ShadowCopy.Create.
         var root = VssShadowText.NormalizeVolume(volume);
-        var output = PowerShellScript.Run(CreateScript(root));
+        var output = RunPowerShell(CreateScript(root));
         var (id, device) = VssShadowText.ParseCreateOutput(output);
         if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(device))
             throw new IOException($"VSS shadow creation for {root} did not return a shadow id + device. Output:\n{output}");
@@ -61,6 +62,34 @@ public sealed class WmiVssSnapshotProvider : IVssSnapshotProvider
     private static string PsQuote(string value) => (value ?? "").Replace("'", "''");
 
     /// <summary>
+    /// The script goes in on standard input, and both streams are drained before WaitForExit so a
+    /// full pipe cannot stall the wait.
+    /// </summary>
+    private static string RunPowerShell(string script)
+    {
+        var psi = new ProcessStartInfo
+        {
+            FileName = "powershell.exe",
+            Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command -",
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true,
+        };
+        using var p = Process.Start(psi) ?? throw new IOException("could not start powershell.exe");
+        p.StandardInput.Write(script);
+        p.StandardInput.Close();
+
+        var stdout = p.StandardOutput.ReadToEnd();
+        var stderr = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        if (p.ExitCode != 0)
+            throw new IOException($"powershell exited {p.ExitCode}: {stderr.Trim()}");
+        return stdout;
+    }
+
+    /// <summary>
     /// Dispose deletes the shadow only; Source is not disposed here.
     /// </summary>
     private sealed class Scope : IVolumeSnapshotScope
@@ -78,7 +107,7 @@ public sealed class WmiVssSnapshotProvider : IVssSnapshotProvider
         {
             // Failures are swallowed; a shadow already gone is left alone, so a second Dispose
             // does nothing.
-            try { PowerShellScript.Run(WmiVssSnapshotProvider.DeleteScript(_shadowId)); }
+            try { WmiVssSnapshotProvider.RunPowerShell(WmiVssSnapshotProvider.DeleteScript(_shadowId)); }
             catch { /* best-effort — a leaked shadow is job hygiene, not an error */ }
         }
     }
