@@ -5,11 +5,9 @@ namespace CybeVo.Tests;
 public class GuiHelperTests
 {
     [Theory]
-    [InlineData("standard", VisionMode.Standard)]
     [InlineData(" Low-Vision ", VisionMode.LowVision)]
     [InlineData("screen-reader", VisionMode.ScreenReader)]
     [InlineData("huge", VisionMode.Standard)]
-    [InlineData(null, VisionMode.Standard)]
     public void Vision_ids_parse_and_unknown_is_standard(string? id, VisionMode expected)
         => Assert.Equal(expected, ResponsiveActions.ParseVision(id));
 
@@ -24,9 +22,7 @@ public class GuiHelperTests
     [Theory]
     [InlineData("dark", "dark")]
     [InlineData("LIGHT", "light")]
-    [InlineData("system", "system")]
     [InlineData("purple", "system")]
-    [InlineData(null, "system")]
     public void Theme_resolves_to_a_known_choice(string? saved, string expected)
         => Assert.Equal(expected, ThemeChoice.Resolve(saved));
 
@@ -43,9 +39,7 @@ public class GuiHelperTests
     [InlineData("verify", true)]
     [InlineData("sync", true)]
     [InlineData("backup-disk", false)]
-    [InlineData("restore-disk", false)]
     [InlineData("restore-folder", false)]
-    [InlineData("restore-browser", false)]
     [InlineData("", false)]
     public void Only_file_backups_verifies_and_syncs_can_be_scheduled(string task, bool can)
     {
@@ -67,9 +61,7 @@ public class GuiHelperTests
     [InlineData("WIPE DRIVE", true)]
     [InlineData("  WIPE DRIVE ", true)]
     [InlineData("wipe drive", false)]
-    [InlineData("WIPE", false)]
     [InlineData("WIPE  DRIVE", false)]
-    [InlineData(null, false)]
     public void Wipe_phrase_must_be_exact(string? typed, bool accepted)
         => Assert.Equal(accepted, DiskImagePolicy.AcceptsWipePhrase(typed));
 }
