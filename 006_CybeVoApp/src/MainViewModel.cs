@@ -322,9 +322,8 @@ public sealed partial class MainViewModel : ViewModelBase
         if (!Directory.Exists(Source)) return Refuse("Set a source folder that exists.");
         if (string.IsNullOrWhiteSpace(Destination)) return Refuse("Choose a destination folder for the backup.");
         if (FolderPath.Overlap(Source, Destination, "Source", "Destination") is { } overlap) return Refuse(overlap);
-        if ((EncryptEnabled || RepositoryEncrypted) && Password.Length == 0)
-            return Refuse(RepositoryEncrypted ? "Set the passphrase of this encrypted backup." : "Set a passphrase, or turn off encryption.");
-        return $"Back up {Source} into {Destination}{(EncryptEnabled || RepositoryEncrypted ? ", encrypted" : "")}. "
+        if (WritePassphraseMissing() is { } missing) return Refuse(missing);
+        return $"Back up {Source} into {Destination}{(WritePassphrase is not null ? ", encrypted" : "")}. "
                + "CybeVo reads the source and writes only in the repository.";
     }
 
@@ -333,7 +332,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var choices = Choices("backup-folder");
         var source = Source;
         var destination = Destination;
-        var passphrase = EncryptEnabled || RepositoryEncrypted ? Password : null;
+        var passphrase = WritePassphrase;
         var globs = ExcludeText.Split([';', ',', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var recapture = RecaptureChanged;
         var vss = UseVss;
@@ -341,7 +340,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             var repo = BackupRepository.Open(destination, passphrase, createIfMissing: true,
                 sourceName: BackupRepository.DeriveSourceName(source));
-            if (repo.IsEncrypted && !repo.HasKey) return "Set the passphrase of this encrypted backup.";
+            if (repo.IsEncrypted && !repo.HasKey) return NeedPassphrase;
             var options = BackupOptions.WithExcludes(globs);
             if (recapture) options = options.WithRecapture(BackupOptions.MaxRecapturePasses, repo.Root);
             // A shadow copy is never required: without one the files are read live.
@@ -378,7 +377,7 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         if (BackupChosen() is { } missing) return Refuse(missing);
         if (string.IsNullOrWhiteSpace(RestoreDestination)) return Refuse("Choose the folder to restore into.");
-        if (RepositoryEncrypted && Password.Length == 0) return Refuse("Set the passphrase of this encrypted backup.");
+        if (RepositoryEncrypted && Password.Length == 0) return Refuse(NeedPassphrase);
         var row = SelectedSnapshot!;
         return $"Restore {row.FileCount} file(s) from the backup of {LocalClock.Format(row.CreatedUtc)} into {RestoreDestination}. "
                + "Files there with the same names can be overwritten.";
@@ -401,7 +400,7 @@ public sealed partial class MainViewModel : ViewModelBase
     public string? DescribeVerify()
     {
         if (BackupChosen() is { } missing) return Refuse(missing);
-        if (RepositoryEncrypted && Password.Length == 0) return Refuse("Set the passphrase of this encrypted backup.");
+        if (RepositoryEncrypted && Password.Length == 0) return Refuse(NeedPassphrase);
         return $"Verify reads back every chunk of the backup of {LocalClock.Format(SelectedSnapshot!.CreatedUtc)} and checks it. "
                + "It does not change files.";
     }
@@ -545,6 +544,18 @@ public sealed partial class MainViewModel : ViewModelBase
     {
         public void Report(T value) => report(value);
     }
+
+    private const string NeedPassphrase = "Set the passphrase of this encrypted backup.";
+
+    /// <summary>
+    /// The passphrase a write into Destination opens its set with: the password when encrypting or
+    /// when a set there is encrypted, else none, so a new set is not encrypted by a stray password.
+    /// </summary>
+    private string? WritePassphrase => EncryptEnabled || RepositoryEncrypted ? Password : null;
+
+    /// <summary>Why a write into Destination cannot start for want of a passphrase; null when it can.</summary>
+    private string? WritePassphraseMissing()
+        => WritePassphrase is "" ? (RepositoryEncrypted ? NeedPassphrase : "Set a passphrase, or turn off encryption.") : null;
 
     private string? Refuse(string why)
     {
