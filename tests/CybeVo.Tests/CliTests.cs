@@ -156,11 +156,24 @@ public class CliTests : IDisposable
 
         _dir.Write("src/a.txt", "changed after the pack");
         var id = SnapshotId(Run("backup", src, _dir["repo"]).Out);
-        Assert.Contains("chunks deleted    : 1", Run("prune", _dir["repo"], "--keep", "1").Out);
+        var before = OnDisk();
+        var prune = Run("prune", _dir["repo"], "--keep", "1").Out;
+        Assert.Contains("chunks deleted    : 1", prune);
+        // The pruned packed chunk's bytes leave its pack.
+        Assert.Equal(before - OnDisk(), long.Parse(prune.Split("bytes reclaimed   :")[1].Split('\n')[0].Replace(",", "")));
         Assert.Equal(0, Run("verify", _dir["repo"], id).Code);
         Assert.Equal(0, Run("restore", _dir["repo"], id, _dir["out"]).Code);
         SameTree(src, _dir["out"]);
         Assert.DoesNotContain(old, Run("list", _dir["repo"]).Out);
+
+        // A chunk whose pack file is lost is missing, not corrupt.
+        foreach (var lost in Directory.GetFiles(_dir["repo"], "*.pack", SearchOption.AllDirectories)) File.Delete(lost);
+        var verify = Run("verify", _dir["repo"], id);
+        Assert.Equal(1, verify.Code);
+        Assert.Contains("corrupt: 0", verify.Out);
+        Assert.Contains("missing: 4", verify.Out);
+
+        long OnDisk() => long.Parse(Run("info", _dir["repo"]).Out.Split("on disk     :")[1].Split(" bytes")[0].Replace(",", ""));
     }
 
     [Fact]

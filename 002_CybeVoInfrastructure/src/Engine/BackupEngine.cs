@@ -5,6 +5,7 @@ using CybeVo.Core;
 using CybeVo.Core.Abstractions;
 using CybeVo.Core.Matching;
 using CybeVo.Core.Model;
+using CybeVo.Infrastructure.Imaging.Vss;
 
 /// <summary>
 /// Takes one snapshot of a folder tree: walks it (or the same tree under
@@ -38,7 +39,7 @@ public sealed class BackupEngine : IBackupEngine
         var sw = Stopwatch.StartNew();
         var source = Path.GetFullPath(sourceRoot);
         var readRoot = string.IsNullOrWhiteSpace(options.ReadRoot) ? source : options.ReadRoot;
-        if (!Directory.Exists(readRoot)) throw new DirectoryNotFoundException("source folder not found: " + readRoot);
+        if (!ShadowDirectory.Exists(readRoot)) throw new DirectoryNotFoundException("source folder not found: " + readRoot);
 
         var skips = new List<SkippedEntry>();
         var excluded = 0;
@@ -90,7 +91,9 @@ public sealed class BackupEngine : IBackupEngine
 
     /// <summary>
     /// Lists every file to back up. Excluded folders are not entered, and reparse points (links,
-    /// junctions) are not followed, so a link loop cannot trap the walk.
+    /// junctions) are not followed, so a link loop cannot trap the walk. A folder on a shadow copy
+    /// device is listed through <see cref="ShadowDirectory"/>, as FileMirror does, since the
+    /// managed calls may not see it.
     /// </summary>
     private static List<SourceFile> Walk(string root, BackupOptions options, List<SkippedEntry> skips, ref int excluded,
         CancellationToken cancellationToken)
@@ -102,10 +105,15 @@ public sealed class BackupEngine : IBackupEngine
         {
             cancellationToken.ThrowIfCancellationRequested();
             var dir = pending.Pop();
-            IEnumerable<FileSystemInfo> children;
+            IEnumerable<(string FullName, string Name, FileAttributes Attributes, FileInfo? Info)> children;
             try
             {
-                children = new DirectoryInfo(dir).GetFileSystemInfos();
+                if (!ShadowDirectory.IsShadowDevice(dir))
+                    children = new DirectoryInfo(dir).GetFileSystemInfos().Select(c => (c.FullName, c.Name, c.Attributes, c as FileInfo));
+                else if (ShadowDirectory.TryList(dir, out var listed, out var error))
+                    children = listed.Select(e => (e.FullPath, e.Name, e.Attributes, (FileInfo?)null));
+                else
+                    throw error;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -116,7 +124,7 @@ public sealed class BackupEngine : IBackupEngine
             foreach (var child in children.OrderBy(c => c.Name, StringComparer.Ordinal))
             {
                 var relative = Path.GetRelativePath(root, child.FullName);
-                if (child is DirectoryInfo)
+                if ((child.Attributes & FileAttributes.Directory) != 0)
                 {
                     // The repository's own folder changes while the backup writes it.
                     if (options.RepositoryRoot is { } repo && FolderPath.Same(child.FullName, Path.GetFullPath(repo)))
@@ -137,8 +145,12 @@ public sealed class BackupEngine : IBackupEngine
                     excluded++;
                     continue;
                 }
-                var info = (FileInfo)child;
-                files.Add(new SourceFile(info.FullName, relative, info.Length, info.LastWriteTimeUtc));
+                if (child.Info is { } info)
+                    files.Add(new SourceFile(info.FullName, relative, info.Length, info.LastWriteTimeUtc));
+                else if (BackupRead.TryStat(child.FullName, out var length, out var writeUtc))
+                    files.Add(new SourceFile(child.FullName, relative, length, writeUtc));
+                else
+                    skips.Add(new SkippedEntry(relative, "read-error"));
             }
         }
         return files;
@@ -160,7 +172,8 @@ public sealed class BackupEngine : IBackupEngine
             try
             {
                 var info = new FileInfo(file.FullPath);
-                startUtc = info.LastWriteTimeUtc;
+                // A shadow copy does not change, and the managed calls may not see its files.
+                startUtc = ShadowDirectory.IsShadowDevice(file.FullPath) ? file.WriteUtc : info.LastWriteTimeUtc;
                 using var stream = BackupRead.OpenRead(file.FullPath);
                 foreach (var chunk in _chunker.Split(stream))
                 {

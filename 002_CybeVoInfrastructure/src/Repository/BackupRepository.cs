@@ -256,7 +256,13 @@ public sealed class BackupRepository
     /// backups.
     /// </summary>
     public PruneResult Prune(RetentionPolicy policy, bool dryRun = false)
-        => RetentionService.Prune(Catalog, Images, _store, policy, dryRun);
+    {
+        var result = RetentionService.Prune(Catalog, Images, _store, policy, dryRun);
+        // Deleting a packed chunk only drops its index line; the packs are rewritten here, so the
+        // store shrinks by the bytes the prune reports.
+        if (!dryRun) _packStore.Compact();
+        return result;
+    }
 
     /// <summary>Delegates to <see cref="FileSystemChunkStore.Pack"/>.</summary>
     public PackResult Pack() => _packStore.Pack();

@@ -11,7 +11,7 @@ namespace CybeVo.Infrastructure.Storage;
 /// <remarks>
 /// A pack is <c>&lt;id&gt;.pack</c> (the chunks end to end) with <c>&lt;id&gt;.idx</c> beside it, one
 /// "hash offset length" line per chunk. Deleting a packed chunk drops its index line; the pack
-/// file itself goes once no line is left.
+/// file itself goes once no line is left, and <see cref="Compact"/> frees the bytes of the rest.
 /// </remarks>
 public sealed class FileSystemChunkStore : IChunkStore
 {
@@ -40,8 +40,9 @@ public sealed class FileSystemChunkStore : IChunkStore
 
     public bool Exists(string hash)
     {
+        // A packed chunk whose pack file is gone is not held, whatever the index says.
         lock (_gate)
-            if (_packed.ContainsKey(hash)) return true;
+            if (_packed.TryGetValue(hash, out var entry) && File.Exists(PackPath(entry.PackId))) return true;
         return File.Exists(LoosePath(hash));
     }
 
@@ -131,34 +132,69 @@ public sealed class FileSystemChunkStore : IChunkStore
             if (loose.Count == 0)
                 return new PackResult(0, 0, "", CountPacks(), 0);
 
-            Directory.CreateDirectory(_packsDir);
-            var packId = DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..8];
-            var entries = new List<KeyValuePair<string, PackEntry>>();
-            long offset = 0;
-            using (var pack = new FileStream(PackPath(packId) + ".tmp", FileMode.CreateNew, FileAccess.Write))
-            {
-                foreach (var file in loose)
-                {
-                    var data = File.ReadAllBytes(file);
-                    pack.Write(data);
-                    entries.Add(new(Path.GetFileName(file), new PackEntry(packId, offset, data.Length)));
-                    offset += data.Length;
-                }
-            }
-            // The pack is complete on disk before its index names it, and the index is in place
-            // before any loose copy goes, so a chunk is always readable from one of the two.
-            File.Move(PackPath(packId) + ".tmp", PackPath(packId));
-            WriteIndex(IndexPath(packId), entries);
-            foreach (var (hash, entry) in entries) _packed[hash] = entry;
-
+            var packId = NewPackId();
+            var entries = WritePack(packId, loose.Select(f => (Path.GetFileName(f), File.ReadAllBytes(f))));
             var remaining = 0;
             foreach (var file in loose)
             {
                 try { File.Delete(file); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { remaining++; }
             }
-            return new PackResult(entries.Count, offset, packId, CountPacks(), remaining);
+            return new PackResult(entries.Count, entries.Sum(e => (long)e.Value.Length), packId, CountPacks(), remaining);
         }
+    }
+
+    /// <summary>
+    /// Copies the chunks still listed in each pack that also holds deleted ones into a new pack,
+    /// then removes the old pack, so a prune frees the bytes of the packed chunks it deleted.
+    /// </summary>
+    public void Compact()
+    {
+        lock (_gate)
+        {
+            foreach (var group in _packed.GroupBy(p => p.Value.PackId).ToList())
+            {
+                var path = PackPath(group.Key);
+                if (!File.Exists(path) || new FileInfo(path).Length == group.Sum(p => (long)p.Value.Length)) continue;
+                var packId = NewPackId();
+                using (var old = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    WritePack(packId, group.OrderBy(p => p.Value.Offset).Select(p =>
+                    {
+                        var data = new byte[p.Value.Length];
+                        old.Position = p.Value.Offset;
+                        old.ReadExactly(data);
+                        return (p.Key, data);
+                    }));
+                // The new index is in place before the old one goes, so each chunk stays readable.
+                File.Delete(IndexPath(group.Key));
+                File.Delete(path);
+            }
+        }
+    }
+
+    private static string NewPackId() => DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + "-" + Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>Writes the chunks end to end as pack <paramref name="packId"/> with its index. Called under the gate.</summary>
+    private List<KeyValuePair<string, PackEntry>> WritePack(string packId, IEnumerable<(string Hash, byte[] Data)> chunks)
+    {
+        Directory.CreateDirectory(_packsDir);
+        var entries = new List<KeyValuePair<string, PackEntry>>();
+        long offset = 0;
+        using (var pack = new FileStream(PackPath(packId) + ".tmp", FileMode.CreateNew, FileAccess.Write))
+        {
+            foreach (var (hash, data) in chunks)
+            {
+                pack.Write(data);
+                entries.Add(new(hash, new PackEntry(packId, offset, data.Length)));
+                offset += data.Length;
+            }
+        }
+        // The pack is complete on disk before its index names it, and the index is in place
+        // before any loose copy goes, so a chunk is always readable from one of the two.
+        File.Move(PackPath(packId) + ".tmp", PackPath(packId));
+        WriteIndex(IndexPath(packId), entries);
+        foreach (var (hash, entry) in entries) _packed[hash] = entry;
+        return entries;
     }
 
     private int CountPacks() => Directory.Exists(_packsDir) ? Directory.EnumerateFiles(_packsDir, "*.pack").Count() : 0;
