@@ -114,6 +114,7 @@ public partial class RestoreBrowserWindow : Window
         var (folder, snapshotId, wanted) = (_folder, _snapshotId, _checked.ToHashSet(StringComparer.OrdinalIgnoreCase));
         RestoreButton.IsEnabled = false;
         Status.Text = "Restoring…";
+        var outcome = "finished";
         try
         {
             var count = await Task.Run(() => RestoreChecked(folder, snapshotId, passphrase, restoreTo, wanted));
@@ -122,11 +123,15 @@ public partial class RestoreBrowserWindow : Window
         catch (Exception ex)
         {
             Status.Text = "Error: " + ex.Message;
+            outcome = "failed";
         }
         finally
         {
             RestoreButton.IsEnabled = true;
         }
+        // The main window's History lists it as a "restore-browser" run, which Rerun reopens here.
+        Application.Current.Windows.OfType<MainWindow>().FirstOrDefault()?.ViewModel
+            .RecordPickFiles(folder, snapshotId, restoreTo, Status.Text, outcome);
     }
 
     private static int RestoreChecked(string folder, string snapshotId, string passphrase, string restoreTo,

@@ -201,16 +201,16 @@ public sealed partial class MainViewModel
             return Refused("Select a disk that can be read.");
         if (string.IsNullOrWhiteSpace(Destination))
             return Refused("Choose a destination folder for the disk image.");
-        if (WritePassphraseMissing() is { } missing) return Refused(missing);
+        if (WritePassphraseMissing(DiskDevice(diskNumber)) is { } missing) return Refused(missing);
         var destination = Destination;
-        var passphrase = WritePassphrase;
+        var passphrase = WritePassphrase(DiskDevice(diskNumber));
         return RunAsync("Disk backup", Choices("backup-disk") with { DiskNumber = diskNumber }, "bytes", ct =>
         {
             // Checked before anything opens, so the self-test never reads a disk.
-            if (_sandbox) return "Sandbox blocked the disk backup.";
+            if (_sandbox) throw new Refusal("Sandbox blocked the disk backup.");
             var repo = BackupRepository.Open(destination, passphrase, createIfMissing: true,
                 sourceName: BackupRepository.DeriveSourceName(DiskDevice(diskNumber)));
-            if (repo.IsEncrypted && !repo.HasKey) return NeedPassphrase;
+            if (repo.IsEncrypted && !repo.HasKey) throw new Refusal(NeedPassphrase);
             var source = _openDiskSource(diskNumber);
             var total = source.Length;
             var result = repo.ImageBackup.Image(source, ct, new Callback<long>(bytes => Step(bytes, total, disk.Label, bytes)));
@@ -232,16 +232,16 @@ public sealed partial class MainViewModel
         if (!disk.CanWrite) return Refused(FormatDiskTargetNote(disk));
         var image = RepoHistory.Images(Destination).FirstOrDefault(i => i.Id == imageId);
         if (image is null) return Refused("Select a disk image to restore.");
-        if (RepositoryEncrypted && Password.Length == 0) return Refused(NeedPassphrase);
+        if (RepoHistory.AnyEncrypted(image.Repository) && Password.Length == 0) return Refused(NeedPassphrase);
         if (disk.Size > 0 && image.TotalBytes > disk.Size)
             return Refused($"The image ({Gigabytes(image.TotalBytes)}) is larger than {disk.Label}.");
         var passphrase = Password.Length > 0 ? Password : null;
         var choices = Choices("restore-disk") with { DiskNumber = diskNumber, ImageId = imageId };
         return RunAsync("Disk restore", choices, "bytes", ct =>
         {
-            if (_sandbox) return "Sandbox blocked the disk restore.";
+            if (_sandbox) throw new Refusal("Sandbox blocked the disk restore.");
             var repo = BackupRepository.Open(image.Repository, passphrase, createIfMissing: false);
-            if (repo.IsEncrypted && !repo.HasKey) return NeedPassphrase;
+            if (repo.IsEncrypted && !repo.HasKey) throw new Refusal(NeedPassphrase);
             repo.ImageBackup.RestoreImage(imageId, _openDiskTarget(diskNumber), ct,
                 progress: new Callback<long>(bytes => Step(bytes, image.TotalBytes, disk.Label, bytes)));
             return $"Disk {diskNumber} restored from {imageId}: {Gigabytes(image.TotalBytes)} written.";

@@ -39,7 +39,8 @@ public sealed partial class MainViewModel : ViewModelBase
     private AppSettings _settings;
     private ILicenseGate _license;
     private CancellationTokenSource? _cts;
-    private string _screen = "";
+    // The page opens on the file screen and names a screen only when a tab is clicked.
+    private string _screen = "file";
 
     /// <param name="settings">Where settings (and, beside them, favourites) are kept; null for the user's own.</param>
     /// <param name="sandbox">The self-test session: nothing is read from or written to a disk device.</param>
@@ -242,7 +243,7 @@ public sealed partial class MainViewModel : ViewModelBase
     public string RepositoryInfo { get => _repositoryInfo; private set => Set(ref _repositoryInfo, value); }
 
     private bool _repositoryEncrypted;
-    /// <summary>Whether a set under Destination is encrypted.</summary>
+    /// <summary>Whether the chosen backup's set (<see cref="Target"/>) is encrypted; with none chosen, any set under Destination.</summary>
     public bool RepositoryEncrypted { get => _repositoryEncrypted; private set => Set(ref _repositoryEncrypted, value); }
 
     private bool _fileRepositoryEncrypted;
@@ -275,15 +276,15 @@ public sealed partial class MainViewModel : ViewModelBase
             Snapshots = rows;
             SnapshotOptions = rows.Select(r => new UiOption(r.Id, r.ToString())).ToList();
             SelectSnapshot(rows.Any(r => r.Id == ShownSnapshotId) ? ShownSnapshotId : rows.FirstOrDefault()?.Id ?? "");
-            RepositoryEncrypted = RepoHistory.AnyEncrypted(Destination);
+            var anyEncrypted = RepoHistory.AnyEncrypted(Destination);
             FileRepositoryEncrypted = RepoHistory.AnyEncrypted(FileTarget);
             ImageRepositoryEncrypted = RepoHistory.AnyEncrypted(ImageRepo);
             var sets = RepoHistory.Repositories(Destination).Count;
             RepositoryInfo = sets == 0
                 ? ""
-                : $"{rows.Count} file backup(s) in {sets} set(s){(RepositoryEncrypted ? ", encrypted" : "")}."
+                : $"{rows.Count} file backup(s) in {sets} set(s){(anyEncrypted ? ", encrypted" : "")}."
                   + (rows.Count > 0 ? " Newest: " + LocalClock.Format(rows[0].CreatedUtc) + "." : "");
-            FilePageNote = RepositoryEncrypted ? "This destination holds an encrypted backup. Its passphrase is needed." : "";
+            FilePageNote = anyEncrypted ? "This destination holds an encrypted backup. Its passphrase is needed." : "";
             FileRestoreNote = string.IsNullOrWhiteSpace(Destination) || rows.Count > 0
                 ? ""
                 : "No file backups were found in this folder.";
@@ -303,6 +304,7 @@ public sealed partial class MainViewModel : ViewModelBase
         SelectedSnapshot = Snapshots.FirstOrDefault(s => s.Id == id);
         ShownSnapshotId = SelectedSnapshot?.Id ?? id ?? "";
         OnPropertyChanged(nameof(Target));
+        RepositoryEncrypted = RepoHistory.AnyEncrypted(Target);
     }
 
     /// <summary>The sync screen has no repository, so its note goes.</summary>
@@ -322,9 +324,10 @@ public sealed partial class MainViewModel : ViewModelBase
         if (!Directory.Exists(Source)) return Refuse("Set a source folder that exists.");
         if (string.IsNullOrWhiteSpace(Destination)) return Refuse("Choose a destination folder for the backup.");
         if (FolderPath.Overlap(Source, Destination, "Source", "Destination") is { } overlap) return Refuse(overlap);
-        if (WritePassphraseMissing() is { } missing) return Refuse(missing);
-        return $"Back up {Source} into {Destination}{(WritePassphrase is not null ? ", encrypted" : "")}. "
-               + "CybeVo reads the source and writes only in the repository.";
+        if (WritePassphraseMissing(Source) is { } missing) return Refuse(missing);
+        var (encrypted, exists) = WriteSet(Source);
+        var how = encrypted ? ", encrypted" : EncryptEnabled && exists ? ", unencrypted: its backup set there was made without encryption" : "";
+        return $"Back up {Source} into {Destination}{how}. CybeVo reads the source and writes only in the repository.";
     }
 
     public Task BackupAsync()
@@ -332,7 +335,8 @@ public sealed partial class MainViewModel : ViewModelBase
         var choices = Choices("backup-folder");
         var source = Source;
         var destination = Destination;
-        var passphrase = WritePassphrase;
+        var passphrase = WritePassphrase(source);
+        var encrypt = EncryptEnabled;
         var globs = ExcludeText.Split([';', ',', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var recapture = RecaptureChanged;
         var vss = UseVss;
@@ -340,7 +344,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             var repo = BackupRepository.Open(destination, passphrase, createIfMissing: true,
                 sourceName: BackupRepository.DeriveSourceName(source));
-            if (repo.IsEncrypted && !repo.HasKey) return NeedPassphrase;
+            if (repo.IsEncrypted && !repo.HasKey) throw new Refusal(NeedPassphrase);
             var options = BackupOptions.WithExcludes(globs);
             if (recapture) options = options.WithRecapture(BackupOptions.MaxRecapturePasses, repo.Root);
             // A shadow copy is never required: without one the files are read live.
@@ -368,7 +372,8 @@ public sealed partial class MainViewModel : ViewModelBase
             SkippedDetail = string.Join(Environment.NewLine, result.Skips.Select(s => s.Reason + ": " + s.RelativePath)
                 .Concat(result.Unstable.Select(p => "still changing: " + p)));
             ShownSnapshotId = result.SnapshotId;
-            return $"Backed up {result.FilesConsidered} file(s), {result.FilesChanged} changed, as snapshot {result.SnapshotId}."
+            return $"Backed up {result.FilesConsidered} file(s), {result.FilesChanged} changed, as snapshot {result.SnapshotId}"
+                   + (repo.IsEncrypted ? ", encrypted." : encrypt ? ", unencrypted: its backup set was made without encryption." : ".")
                    + (result.Skipped > 0 ? $" Skipped {result.Skipped}." : "");
         });
     }
@@ -390,7 +395,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var passphrase = Password;
         return RunAsync("Restore", Choices("restore-folder"), "files", ct =>
         {
-            if (row is null) return "Select a file backup to restore.";
+            if (row is null) throw new Refusal("Select a file backup to restore.");
             var repo = BackupRepository.Open(row.Folder, passphrase, createIfMissing: false);
             var count = repo.Restore.Restore(row.Id, into, null, null, Detail(row.FileCount), ct);
             return $"Restored {count} file(s) into {into}.";
@@ -411,7 +416,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var passphrase = Password;
         return RunAsync("Verify", Choices("verify"), "chunks", ct =>
         {
-            if (row is null) return "Select a file backup to verify.";
+            if (row is null) throw new Refusal("Select a file backup to verify.");
             var repo = BackupRepository.Open(row.Folder, passphrase, createIfMissing: false);
             var report = repo.Verifier.Verify(row.Id, null, Detail(), ct);
             return report.Ok
@@ -498,11 +503,18 @@ public sealed partial class MainViewModel : ViewModelBase
         IsBusy = true;
         Report(name + " running…");
         _started = DateTime.UtcNow;
-        string outcome;
+        string? outcome;
         try
         {
             Report(await Task.Run(() => work(cts.Token)));
-            outcome = Status.StartsWith("Verify failed", StringComparison.Ordinal) ? "failed" : "finished";
+            outcome = Status.StartsWith("Verify failed", StringComparison.Ordinal) ? "failed"
+                : Status.Contains(" sync paused: ", StringComparison.Ordinal) ? "canceled" : "finished";
+        }
+        catch (Refusal refusal)
+        {
+            // Like a DescribeX refusal, nothing ran, so History gets no record.
+            Report(refusal.Message);
+            outcome = null;
         }
         catch (OperationCanceledException)
         {
@@ -514,9 +526,7 @@ public sealed partial class MainViewModel : ViewModelBase
             Report("Error: " + ex.Message);
             outcome = "failed";
         }
-        lock (_gate)
-            _history.Insert(0, new ActionRecord(Guid.NewGuid().ToString("N"), choices, Status, outcome, DateTime.UtcNow));
-        OnPropertyChanged(nameof(History));
+        if (outcome is not null) AddHistory(choices, Status, outcome);
         Pulse = false;
         _cts = null;
         if (refresh) Refresh();
@@ -524,6 +534,21 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     private DateTime _started;
+
+    /// <summary>Why a run stopped before it did anything: reported, and not a run for History.</summary>
+    private sealed class Refusal(string message) : Exception(message);
+
+    private void AddHistory(ActionChoices choices, string result, string outcome)
+    {
+        lock (_gate)
+            _history.Insert(0, new ActionRecord(Guid.NewGuid().ToString("N"), choices, result, outcome, DateTime.UtcNow));
+        OnPropertyChanged(nameof(History));
+    }
+
+    /// <summary>A restore done in the pick-files window, filed in History so Rerun reopens pick files on it.</summary>
+    public void RecordPickFiles(string folder, string snapshotId, string restoreTo, string result, string outcome)
+        => AddHistory(new ActionChoices { Task = "restore-browser", Destination = folder, SnapshotId = snapshotId, RestoreTo = restoreTo },
+            result, outcome);
 
     /// <summary>Progress from a run: count of total, the current item, and a rate when bytes are known.</summary>
     private void Step(long done, long total, string current, long bytes = 0)
@@ -548,14 +573,29 @@ public sealed partial class MainViewModel : ViewModelBase
     private const string NeedPassphrase = "Set the passphrase of this encrypted backup.";
 
     /// <summary>
-    /// The passphrase a write into Destination opens its set with: the password when encrypting or
-    /// when a set there is encrypted, else none, so a new set is not encrypted by a stray password.
+    /// Whether the set a backup of <paramref name="source"/> writes into under Destination is
+    /// encrypted, and whether it is there yet. A set's repo.json fixes its encryption when it is
+    /// made, so Encrypt counts only for a new set.
     /// </summary>
-    private string? WritePassphrase => EncryptEnabled || RepositoryEncrypted ? Password : null;
+    private (bool Encrypted, bool Exists) WriteSet(string source)
+    {
+        var set = BackupRepository.ResolveRepositoryRoot(Path.GetFullPath(FolderPath.Normalize(Destination)),
+            BackupRepository.DeriveSourceName(source), createIfMissing: true);
+        return File.Exists(Path.Combine(set, "repo.json")) ? (RepoHistory.AnyEncrypted(set), true) : (EncryptEnabled, false);
+    }
 
-    /// <summary>Why a write into Destination cannot start for want of a passphrase; null when it can.</summary>
-    private string? WritePassphraseMissing()
-        => WritePassphrase is "" ? (RepositoryEncrypted ? NeedPassphrase : "Set a passphrase, or turn off encryption.") : null;
+    /// <summary>
+    /// The passphrase a backup of <paramref name="source"/> opens its set with: the password for an
+    /// encrypted set, else none, so a new set is not encrypted by a stray password.
+    /// </summary>
+    private string? WritePassphrase(string source) => WriteSet(source).Encrypted ? Password : null;
+
+    /// <summary>Why a backup of <paramref name="source"/> cannot start for want of a passphrase; null when it can.</summary>
+    private string? WritePassphraseMissing(string source)
+    {
+        var (encrypted, exists) = WriteSet(source);
+        return encrypted && Password.Length == 0 ? (exists ? NeedPassphrase : "Set a passphrase, or turn off encryption.") : null;
+    }
 
     private string? Refuse(string why)
     {

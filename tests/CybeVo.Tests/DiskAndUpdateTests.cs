@@ -94,6 +94,7 @@ public class DiskAndUpdateTests : IDisposable
         Assert.Equal("Sandbox blocked the disk backup.", vm.Status);
         await vm.DiskRestoreAsync(2, image, confirmed: true);
         Assert.Equal("Sandbox blocked the disk restore.", vm.Status);
+        Assert.Empty(vm.History);
         Assert.Equal(new byte[bytes.Length], File.ReadAllBytes(copy));
         Assert.Single(RepoHistory.Images(_dir["repo"]));
     }

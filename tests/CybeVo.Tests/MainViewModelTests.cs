@@ -94,6 +94,14 @@ public class MainViewModelTests : IDisposable
         Assert.True(File.Exists(_dir["c-dst/send.txt"]));
         Assert.False(File.Exists(_dir["c-dst/hold.txt"]));
         Assert.Equal(4, vm.History.Count);
+
+        _dir.Write("p-src/one.txt", "1");
+        _dir.Write("p-src/two.txt", "2");
+        (vm.Source, vm.Destination, vm.SyncMode) = (_dir["p-src"], _dir["p-dst"], SyncMode.Mirror);
+        vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.CurrentFile) && vm.CurrentFile.Length > 0) vm.Cancel(); };
+        await vm.SyncAsync();
+        Assert.Contains("Mirror sync paused", vm.Status);
+        Assert.Equal("canceled", vm.History[0].Outcome);
     }
 
     [Fact]
@@ -138,6 +146,26 @@ public class MainViewModelTests : IDisposable
         await again.RestoreAsync();
         Assert.StartsWith("Restored 2 file(s)", again.Status);
         Assert.True(encrypted.RepositoryEncrypted);
+
+        // An unencrypted set beside the encrypted one: judged by its own set, not the folder.
+        var plain = NewViewModel();
+        (plain.Source, plain.Destination, plain.RestoreDestination) = (_dir["plain"], _dir["repo"], _dir["plain-out"]);
+        Assert.DoesNotContain("encrypted", plain.DescribeFileBackup());
+        await plain.BackupAsync();
+        var plainId = plain.ShownSnapshotId;
+        (plain.EncryptEnabled, plain.Password) = (true, "pw");
+        Assert.Contains("unencrypted", plain.DescribeFileBackup());
+        await plain.BackupAsync();
+        Assert.Contains("unencrypted", plain.Status);
+        plain.Password = "";
+        plain.SelectSnapshot(plainId);
+        Assert.False(plain.RepositoryEncrypted);
+        Assert.NotNull(plain.DescribeVerify());
+        await plain.RestoreAsync();
+        Assert.Equal("a", File.ReadAllText(_dir["plain-out/a.txt"]));
+        plain.SelectSnapshot(encrypted.ShownSnapshotId);
+        Assert.Null(plain.DescribeFileRestore());
+        Assert.Equal("Set the passphrase of this encrypted backup.", plain.Status);
     }
 
     [Fact]
@@ -146,7 +174,8 @@ public class MainViewModelTests : IDisposable
         var vm = BackedUp();
         vm.ExcludeText = "*.tmp";
         vm.SyncMode = SyncMode.TwoWay;
-        vm.RememberScreen("file");
+        // No tab clicked yet: the page is on the file screen, where it opens.
+        vm.SaveSettings();
         vm.RememberFavorite("nightly", vm.History[0].Choices);
 
         var restarted = NewViewModel();

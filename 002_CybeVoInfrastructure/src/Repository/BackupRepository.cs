@@ -108,7 +108,7 @@ public sealed class BackupRepository
     /// With no source name an existing location must hold exactly one set.
     /// </para>
     /// </summary>
-    static string ResolveRepositoryRoot(string fullTarget, string? sourceName, bool createIfMissing)
+    public static string ResolveRepositoryRoot(string fullTarget, string? sourceName, bool createIfMissing)
     {
         // Checked first so an explicit set folder wins even when its subfolders also contain
         // repo.json.
