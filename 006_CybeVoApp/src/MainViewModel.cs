@@ -480,8 +480,8 @@ public sealed partial class MainViewModel : ViewModelBase
 
     /// <summary>
     /// Runs one job in the background: busy, progress, cancel, the outcome as Status, and a
-    /// history record. Status is set before IsBusy drops, so a watcher that waits for idle reads
-    /// the outcome.
+    /// history record unless the work refused to start. Status is set before IsBusy drops, so a
+    /// watcher that waits for idle reads the outcome.
     /// </summary>
     private async Task RunAsync(string name, ActionChoices choices, string unit, Func<CancellationToken, string> work,
         bool refresh = true)
