@@ -201,9 +201,10 @@ public sealed partial class MainViewModel
             return Refused("Select a disk that can be read.");
         if (string.IsNullOrWhiteSpace(Destination))
             return Refused("Choose a destination folder for the disk image.");
-        if (WritePassphraseMissing(DiskDevice(diskNumber)) is { } missing) return Refused(missing);
+        var set = WriteSet(DiskDevice(diskNumber));
+        if (WritePassphraseMissing(set) is { } missing) return Refused(missing);
         var destination = Destination;
-        var passphrase = WritePassphrase(DiskDevice(diskNumber));
+        var passphrase = WritePassphrase(set);
         return RunAsync("Disk backup", Choices("backup-disk") with { DiskNumber = diskNumber }, "bytes", ct =>
         {
             // Checked before anything opens, so the self-test never reads a disk.

@@ -324,9 +324,9 @@ public sealed partial class MainViewModel : ViewModelBase
         if (!Directory.Exists(Source)) return Refuse("Set a source folder that exists.");
         if (string.IsNullOrWhiteSpace(Destination)) return Refuse("Choose a destination folder for the backup.");
         if (FolderPath.Overlap(Source, Destination, "Source", "Destination") is { } overlap) return Refuse(overlap);
-        if (WritePassphraseMissing(Source) is { } missing) return Refuse(missing);
-        var (encrypted, exists) = WriteSet(Source);
-        var how = encrypted ? ", encrypted" : EncryptEnabled && exists ? ", unencrypted: its backup set there was made without encryption" : "";
+        var set = WriteSet(Source);
+        if (WritePassphraseMissing(set) is { } missing) return Refuse(missing);
+        var how = set.Encrypted ? ", encrypted" : EncryptEnabled && set.Exists ? ", unencrypted: its backup set there was made without encryption" : "";
         return $"Back up {Source} into {Destination}{how}. CybeVo reads the source and writes only in the repository.";
     }
 
@@ -335,7 +335,7 @@ public sealed partial class MainViewModel : ViewModelBase
         var choices = Choices("backup-folder");
         var source = Source;
         var destination = Destination;
-        var passphrase = WritePassphrase(source);
+        var passphrase = WritePassphrase(WriteSet(source));
         var encrypt = EncryptEnabled;
         var globs = ExcludeText.Split([';', ',', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var recapture = RecaptureChanged;
@@ -585,17 +585,14 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// The passphrase a backup of <paramref name="source"/> opens its set with: the password for an
+    /// The passphrase a backup opens its set (from <see cref="WriteSet"/>) with: the password for an
     /// encrypted set, else none, so a new set is not encrypted by a stray password.
     /// </summary>
-    private string? WritePassphrase(string source) => WriteSet(source).Encrypted ? Password : null;
+    private string? WritePassphrase((bool Encrypted, bool Exists) set) => set.Encrypted ? Password : null;
 
-    /// <summary>Why a backup of <paramref name="source"/> cannot start for want of a passphrase; null when it can.</summary>
-    private string? WritePassphraseMissing(string source)
-    {
-        var (encrypted, exists) = WriteSet(source);
-        return encrypted && Password.Length == 0 ? (exists ? NeedPassphrase : "Set a passphrase, or turn off encryption.") : null;
-    }
+    /// <summary>Why a backup into that set cannot start for want of a passphrase; null when it can.</summary>
+    private string? WritePassphraseMissing((bool Encrypted, bool Exists) set)
+        => set.Encrypted && Password.Length == 0 ? (set.Exists ? NeedPassphrase : "Set a passphrase, or turn off encryption.") : null;
 
     private string? Refuse(string why)
     {
