@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using CybeVo.App;
-using CybeVo.Infrastructure.Crypto;
 using CybeVo.Infrastructure.Scheduling;
 
 namespace CybeVo.Gui;
@@ -58,29 +57,13 @@ public partial class FirstRunWindow : Window
         }
         try
         {
-            var job = _viewModel.Complete(new JobStore(JobsViewModel.DefaultJobsPath()));
-            if (_viewModel.EncryptEnabled)
-                SavePassphrase(job.Target, _viewModel.Passphrase);
+            // With encryption on, Complete keeps the passphrase in the machine store the service reads.
+            _viewModel.Complete(new JobStore(JobsViewModel.DefaultJobsPath()));
             Close();
         }
         catch (Exception ex)
         {
             Message.Text = "Error: " + ex.Message;
         }
-    }
-
-    /// <summary>
-    /// Kept for this user, keyed by the job's target as the jobs page looks it up, so the job's runs
-    /// can open the encrypted backup.
-    /// </summary>
-    private static void SavePassphrase(string target, string passphrase)
-    {
-        try
-        {
-            new ProtectedPassphraseStore(ProtectedPassphraseStore.DefaultFile,
-                    new DpapiSecretProtector(System.Security.Cryptography.DataProtectionScope.CurrentUser))
-                .Save(target, passphrase);
-        }
-        catch { /* DPAPI can be unavailable */ }
     }
 }

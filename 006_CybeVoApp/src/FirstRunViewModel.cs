@@ -1,4 +1,5 @@
 using CybeVo.Core.Model;
+using CybeVo.Infrastructure.Crypto;
 using CybeVo.Infrastructure.Scheduling;
 using CybeVo.Infrastructure.Settings;
 
@@ -139,9 +140,12 @@ public sealed class FirstRunViewModel : ViewModelBase
     /// <summary>
     /// Saves the folders, encryption and recent lists exactly as a manual
     /// backup does, then appends exactly one <see cref="BackupJob"/>
-    /// — existing jobs left untouched — and returns it.
+    /// — existing jobs left untouched — and returns it. With encryption on, the
+    /// passphrase is first kept in <paramref name="passphrases"/> under the job's
+    /// target; on Windows that defaults to the machine store the scheduler
+    /// service reads.
     /// </summary>
-    public BackupJob Complete(JobStore jobStore)
+    public BackupJob Complete(JobStore jobStore, ProtectedPassphraseStore? passphrases = null)
     {
         ArgumentNullException.ThrowIfNull(jobStore);
         // Validating again here makes a bad setup throw before anything is written.
@@ -173,6 +177,15 @@ public sealed class FirstRunViewModel : ViewModelBase
             Target = Destination,
             Schedule = Frequency
         };
+        // Kept before the job is saved, so its first scheduled run opens an encrypted set instead
+        // of creating a plain one.
+        if (EncryptEnabled)
+        {
+            if (passphrases is null && OperatingSystem.IsWindows())
+                passphrases = new ProtectedPassphraseStore(ProtectedPassphraseStore.MachineFile,
+                    new DpapiSecretProtector(System.Security.Cryptography.DataProtectionScope.LocalMachine));
+            passphrases?.Save(job.Target, Passphrase);
+        }
         var jobs = jobStore.Load();
         jobs.Add(job);
         jobStore.Save(jobs);

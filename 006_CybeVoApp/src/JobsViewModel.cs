@@ -101,7 +101,8 @@ public sealed class JobsViewModel : ViewModelBase
     public int NewIntervalMinutes
     {
         get => _newIntervalMinutes;
-        set => Set(ref _newIntervalMinutes, value);
+        // CanAdd needs a positive interval, so Add is re-evaluated with it.
+        set { if (Set(ref _newIntervalMinutes, value)) _addCommand.RaiseCanExecuteChanged(); }
     }
 
     private string _newPassphraseEnvVar = "";

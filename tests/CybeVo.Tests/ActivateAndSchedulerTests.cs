@@ -106,5 +106,16 @@ public class ActivateAndSchedulerTests : IDisposable
         Assert.Equal(2, log.Length);
         Assert.All(log, line => Assert.Contains("\tFAIL\t", line));
         Assert.True(BackupRepository.Open(_dir["vault"], "pw", createIfMissing: false).IsEncrypted);
+
+        // A job added while a tick runs is kept when the tick saves its run times.
+        var store = new JobStore(jobs);
+        var now = DateTime.UtcNow.AddDays(2);
+        new BackupScheduler(store, (target, passphrase, name) =>
+        {
+            store.Save([.. store.Load(), new BackupJob { Name = "added", Source = _dir["src"], Target = _dir["more"] }]);
+            return BackupRepository.Open(target, passphrase, sourceName: name);
+        }).RunDue(now);
+        Assert.Contains(store.Load(), j => j.Name == "added" && j.LastRunUtc is null);
+        Assert.Contains(store.Load(), j => j.Name == "later" && j.LastRunUtc == now);
     }
 }

@@ -1,4 +1,5 @@
 using CybeVo.App;
+using CybeVo.Infrastructure.Crypto;
 using CybeVo.Infrastructure.Engine;
 using CybeVo.Infrastructure.Repository;
 using CybeVo.Infrastructure.Scheduling;
@@ -87,9 +88,14 @@ public class AppTests : IDisposable
 
         var jobs = new JobStore(_dir["jobs.json"]);
         jobs.Save([new BackupJob { Name = "kept" }]);
-        var job = vm.Complete(jobs);
+        vm.Frequency = JobSchedule.Hourly();
+        var passphrases = new ProtectedPassphraseStore(_dir["passphrases.json"], new PlainProtector());
+        var job = vm.Complete(jobs, passphrases);
         Assert.Equal("docs", job.Name);
         Assert.Equal(2, jobs.Load().Count);
+        // The job's scheduled run finds the passphrase and writes an encrypted set.
+        new BackupScheduler(jobs, machinePassphrases: passphrases).RunDue(DateTime.UtcNow);
+        Assert.True(BackupRepository.Open(_dir["repo"], "pw", createIfMissing: false).IsEncrypted);
         Assert.False(vm.IsFirstRun);
         var saved = settings.Load();
         Assert.Equal(_dir["docs"], saved.FileSource);
@@ -153,4 +159,12 @@ public class AppTests : IDisposable
         Assert.Equal("Succeeded", HistoryList.LastResult(service, "NIGHTLY"));
         Assert.Equal("No run yet", HistoryList.LastResult(service, "other"));
     }
+}
+
+/// <summary>Keeps a secret as it is: the stores' DPAPI protection exists only on Windows.</summary>
+internal sealed class PlainProtector : ISecretProtector
+{
+    public byte[] Protect(byte[] plaintext) => plaintext;
+
+    public byte[] Unprotect(byte[] protectedData) => protectedData;
 }

@@ -90,6 +90,8 @@ public class CliTests : IDisposable
         Assert.Contains("snapshots   : 1", info);
         Assert.Contains("encrypted   : no", info);
         Assert.Equal(1, Run("info", _dir["nowhere"]).Code);
+        Assert.Equal(1, Run("list", _dir["nowhere"]).Code);
+        Assert.False(Directory.Exists(_dir["nowhere"]));
     }
 
     [Fact]

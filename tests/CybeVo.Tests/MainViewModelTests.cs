@@ -1,5 +1,6 @@
 using CybeVo.App;
 using CybeVo.Infrastructure.Engine;
+using CybeVo.Infrastructure.Repository;
 using CybeVo.Infrastructure.Settings;
 
 namespace CybeVo.Tests;
@@ -51,6 +52,16 @@ public class MainViewModelTests : IDisposable
         Assert.Equal(new[] { "verify", "restore-folder", "backup-folder" }, vm.History.Select(h => h.Choices.Task));
         Assert.All(vm.History, h => Assert.Equal("finished", h.Outcome));
         Assert.Equal(_dir["out"], vm.History[1].Choices.RestoreTo);
+
+        // Damaged entries are skipped or read with defaults; none ends the listing.
+        var set = Assert.Single(RepoHistory.Repositories(_dir["repo"]));
+        _dir.Write(Path.Combine(set, "snapshots/array.json"), "[1]");
+        _dir.Write(Path.Combine(set, "snapshots/old.json"), """{"Id":"old","CreatedUtc":5}""");
+        _dir.Write(Path.Combine(set, "images/odd.json"), """{"Id":"odd","TotalBytes":"12"}""");
+        _dir.Write("repo/other.vbackup/repo.json", "[]");
+        vm.RefreshCommand.Execute(null);
+        Assert.Equal(new[] { id, "old" }, vm.Snapshots.Select(s => s.Id));
+        Assert.Equal("odd", Assert.Single(vm.DiskImageOptions).Value);
     }
 
     [Fact]

@@ -795,11 +795,13 @@ public static class FileMirror
         // Paths the copy left behind stay in the list, and files that fail to delete are added to
         // it.
         var extras = new List<string>(copyResult.RemainingPaths);
+        var canceled = false;
 
         foreach (var relative in EnumerateRelativeFiles(destinationRoot, destinationRoot))
         {
             if (cancellationToken.IsCancellationRequested)
             {
+                canceled = true;
                 break;
             }
 
@@ -839,6 +841,7 @@ public static class FileMirror
             Deleted = deleted,
             Remaining = extras.Count,
             RemainingPaths = extras,
+            Canceled = canceled,
             UnreadableDirectories = mergedUnreadable.Distinct(StringComparer.OrdinalIgnoreCase).ToList()
         };
     }
@@ -1075,13 +1078,13 @@ public static class FileMirror
 
     /// <summary>
     /// AttributesToSkip is set to None so hidden and system files are listed too, since the library
-    /// default skips them. Folders that cannot be opened are dropped from the listing rather than
-    /// throwing.
+    /// default skips them. A folder that cannot be opened throws, so ListFiles tries the
+    /// backup-semantics read and otherwise notes it unreadable instead of taking it for empty.
     /// </summary>
     private static readonly EnumerationOptions TopLevelEntries = new()
     {
         RecurseSubdirectories = false,
-        IgnoreInaccessible = true,
+        IgnoreInaccessible = false,
         AttributesToSkip = FileAttributes.None,
         MatchType = MatchType.Win32
     };

@@ -77,13 +77,15 @@ public static class RepoHistory
             try
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(metaFile));
-                // Only a JSON true counts. The string "true", the number 1 or a missing property
-                // leave the search going.
-                if (doc.RootElement.TryGetProperty("Encrypted", out var e) && e.ValueKind == JsonValueKind.True)
+                // Only a JSON true counts. The string "true", the number 1, a missing property or a
+                // root that is not an object leave the search going.
+                if (doc.RootElement.ValueKind == JsonValueKind.Object
+                    && doc.RootElement.TryGetProperty("Encrypted", out var e) && e.ValueKind == JsonValueKind.True)
                     return true;
             }
             catch (JsonException) { /* unreadable metadata — not proof of encryption */ }
             catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
 
         return false;
@@ -124,6 +126,8 @@ public static class RepoHistory
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(file));
             var root = doc.RootElement;
+            // A root that is not an object is a damaged entry and is skipped like one.
+            if (root.ValueKind != JsonValueKind.Object) return false;
 
             var id = Text(root, "Id");
             // Id is the one required field. Every other field falls back to "", 0 or
@@ -135,6 +139,7 @@ public static class RepoHistory
         }
         catch (JsonException) { return false; }
         catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     private static bool TrySnapshot(string repo, string file, out RepoSnapshotEntry entry)
@@ -144,6 +149,8 @@ public static class RepoHistory
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(file));
             var root = doc.RootElement;
+            // A root that is not an object is a damaged entry and is skipped like one.
+            if (root.ValueKind != JsonValueKind.Object) return false;
 
             var id = Text(root, "Id");
             if (id.Length == 0) return false;
@@ -159,6 +166,7 @@ public static class RepoHistory
         }
         catch (JsonException) { return false; }
         catch (IOException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     private static string Text(JsonElement root, string name)
@@ -167,11 +175,14 @@ public static class RepoHistory
             : "";
 
     /// <summary>
-    /// Numbers that are fractional or outside the range of long read as 0.
+    /// Numbers that are fractional or outside the range of long, and values that are not numbers,
+    /// read as 0.
     /// </summary>
     private static long Whole(JsonElement root, string name)
-        => root.TryGetProperty(name, out var element) && element.TryGetInt64(out var value) ? value : 0;
+        => root.TryGetProperty(name, out var element) && element.ValueKind == JsonValueKind.Number
+            && element.TryGetInt64(out var value) ? value : 0;
 
     private static DateTime When(JsonElement root)
-        => root.TryGetProperty("CreatedUtc", out var element) && element.TryGetDateTime(out var value) ? value : DateTime.MinValue;
+        => root.TryGetProperty("CreatedUtc", out var element) && element.ValueKind == JsonValueKind.String
+            && element.TryGetDateTime(out var value) ? value : DateTime.MinValue;
 }

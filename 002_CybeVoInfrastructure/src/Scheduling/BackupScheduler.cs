@@ -239,10 +239,16 @@ public sealed class BackupScheduler
             dirty          = true;
         }
 
-        // Save writes back the list loaded at the start of this tick.
+        // The file is read again before the save, so a job added or edited while this tick ran is
+        // kept; only the run time of each job that ran is written onto its entry.
         if (dirty)
         {
-            _store.Save(jobs);
+            var current = _store.Load();
+            foreach (var ran in jobs.Where(j => j.LastRunUtc == nowUtc))
+                foreach (var job in current.Where(j => j.Kind == ran.Kind && j.Name == ran.Name
+                             && j.Source == ran.Source && j.Target == ran.Target))
+                    job.LastRunUtc = nowUtc;
+            _store.Save(current);
         }
 
         return results;

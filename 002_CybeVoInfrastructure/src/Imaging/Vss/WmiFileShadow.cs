@@ -38,7 +38,7 @@ public sealed class WmiFileShadow : IDisposable
         if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(device))
             throw new IOException($"VSS shadow creation for {volume} did not return a shadow id and device.");
 
-        return new WmiFileShadow(id, VssShadowText.ShadowReadRoot(sourceRoot, device));
+        return new WmiFileShadow(id, VssShadowText.ShadowReadRoot(full, device));
     }
 
     public void Dispose()

@@ -253,7 +253,7 @@ public static class CliApp
     private static int Restore(List<string> pos, Dictionary<string, string> options, string? password, TextWriter output, TextWriter error)
     {
         if (pos.Count < 3) return Missing(error, "restore <target> <snapshotId> <dest> [--filter P] [--password P]");
-        var repo = BackupRepository.Open(pos[0], password, createIfMissing: true);
+        var repo = BackupRepository.Open(pos[0], password, createIfMissing: false);
         if (RequiresKey(repo, error, "restore")) return 1;
 
         options.TryGetValue("filter", out var filter);
@@ -265,7 +265,7 @@ public static class CliApp
     private static int List(List<string> pos, string? password, TextWriter output, TextWriter error)
     {
         if (pos.Count < 1) return Missing(error, "list <target>");
-        var repo = BackupRepository.Open(pos[0], password, createIfMissing: true);
+        var repo = BackupRepository.Open(pos[0], password, createIfMissing: false);
         var snapshots = repo.Catalog.ListSnapshots();
         if (snapshots.Count == 0)
         {
@@ -280,7 +280,7 @@ public static class CliApp
     private static int Find(List<string> pos, string? password, TextWriter output, TextWriter error)
     {
         if (pos.Count < 2) return Missing(error, "find <target> <query>");
-        var repo = BackupRepository.Open(pos[0], password, createIfMissing: true);
+        var repo = BackupRepository.Open(pos[0], password, createIfMissing: false);
         var byPath = repo.Catalog.Find(pos[1]);
         if (byPath.Count == 0)
         {
@@ -295,7 +295,7 @@ public static class CliApp
     private static int Verify(List<string> pos, string? password, TextWriter output, TextWriter error)
     {
         if (pos.Count < 2) return Missing(error, "verify <target> <snapshotId> [--password P]");
-        var repo = BackupRepository.Open(pos[0], password, createIfMissing: true);
+        var repo = BackupRepository.Open(pos[0], password, createIfMissing: false);
         if (RequiresKey(repo, error, "verify")) return 1;
 
         var report = repo.Verifier!.Verify(pos[1]);
@@ -375,7 +375,7 @@ public static class CliApp
     private static int ImageList(List<string> pos, string? password, TextWriter output, TextWriter error)
     {
         if (pos.Count < 1) return Missing(error, "image-list <target>");
-        var repo = BackupRepository.Open(pos[0], password, createIfMissing: true);
+        var repo = BackupRepository.Open(pos[0], password, createIfMissing: false);
         var images = repo.Images!.ListImages();
         if (images.Count == 0)
         {
@@ -390,7 +390,7 @@ public static class CliApp
     private static int ImageRestore(List<string> pos, string? password, TextWriter output, TextWriter error)
     {
         if (pos.Count < 3) return Missing(error, "image-restore <target> <imageId> <destFile> [--password P]");
-        var repo = BackupRepository.Open(pos[0], password, createIfMissing: true);
+        var repo = BackupRepository.Open(pos[0], password, createIfMissing: false);
         if (RequiresKey(repo, error, "image-restore")) return 1;
 
         var target = new Infrastructure.Imaging.FileVolumeTarget(pos[2]);
