@@ -228,10 +228,9 @@ public static class FileMirror
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            var root = new List<string> { sourceRoot };
             // A non-transient failure reports zero transient failures, which ends the retry loop
             // after this pass.
-            return new Pass(0, 0, IsTransient(ex) ? 1 : 0, root, cancellationToken.IsCancellationRequested, unreadable);
+            return new Pass(0, 0, IsTransient(ex) ? 1 : 0, [sourceRoot], cancellationToken.IsCancellationRequested, unreadable);
         }
 
         var copiedHere = 0;
@@ -299,10 +298,7 @@ public static class FileMirror
             }
             counts?.Set(done, total, false);
 
-            if (current is not null)
-            {
-                current.Report(relative);
-            }
+            current?.Report(relative);
 
             try
             {
@@ -353,7 +349,7 @@ public static class FileMirror
             "pagefile.sys" + Environment.NewLine +
             "hiberfil.sys" + Environment.NewLine +
             "swapfile.sys" + Environment.NewLine +
-            "ProgramData\\Microsoft\\Windows\\SystemData\\" + Environment.NewLine);
+            RestorePolicy.SystemData + "\\" + Environment.NewLine);
     }
 
     private static bool TryStat(string path, out long length, out DateTime writeUtc)
@@ -923,7 +919,7 @@ public static class FileMirror
             // Reads on the first side go through the read root, which may be a snapshot, but
             // writes go to the live first folder. The second side is both read and written live.
             var firstPath = Path.Combine(firstRead, relative);
-            var destinationPath = Path.Combine(first, relative);
+            var firstWritePath = Path.Combine(first, relative);
             var secondPath = Path.Combine(second, relative);
             var leftHas = left.Contains(relative);
             var rightHas = right.Contains(relative);
@@ -934,10 +930,7 @@ public static class FileMirror
             {
                 if (leftHas && !rightHas)
                 {
-                    if (current is not null)
-                    {
-                        current.Report(relative);
-                    }
+                    current?.Report(relative);
 
                     CopyFileKeepingTime(firstPath, secondPath);
                     copied++;
@@ -947,12 +940,9 @@ public static class FileMirror
 
                 if (rightHas && !leftHas)
                 {
-                    if (current is not null)
-                    {
-                        current.Report(relative);
-                    }
+                    current?.Report(relative);
 
-                    CopyFileKeepingTime(secondPath, destinationPath);
+                    CopyFileKeepingTime(secondPath, firstWritePath);
                     copied++;
                     NoteHeld(relative);
                     continue;
@@ -978,36 +968,27 @@ public static class FileMirror
                     case ConflictPolicy.Skip:
                         continue;
                     case ConflictPolicy.SourceWins:
-                        if (current is not null)
-                        {
-                            current.Report(relative);
-                        }
+                        current?.Report(relative);
 
                         CopyFileKeepingTime(firstPath, secondPath);
                         copied++;
                         NoteHeld(relative);
                         continue;
                     case ConflictPolicy.DestinationWins:
-                        if (current is not null)
-                        {
-                            current.Report(relative);
-                        }
+                        current?.Report(relative);
 
-                        CopyFileKeepingTime(secondPath, destinationPath);
+                        CopyFileKeepingTime(secondPath, firstWritePath);
                         copied++;
                         NoteHeld(relative);
                         continue;
                     default:
-                        if (current is not null)
-                        {
-                            current.Report(relative);
-                        }
+                        current?.Report(relative);
 
                         // When the write times are equal but the lengths differ, the first side
                         // wins.
                         if (rightInfo.LastWriteTimeUtc > leftInfo.LastWriteTimeUtc)
                         {
-                            CopyFileKeepingTime(secondPath, destinationPath);
+                            CopyFileKeepingTime(secondPath, firstWritePath);
                         }
                         else
                         {
@@ -1152,10 +1133,7 @@ public static class FileMirror
                 if (!ShadowDirectory.TryList(dir, out var listed, out var shadowFail)
                     && !BackupRead.TryList(dir, out listed, out shadowFail))
                 {
-                    if (unreadable is not null)
-                    {
-                        unreadable.Add(RelativeFolder(root, dir));
-                    }
+                    unreadable?.Add(RelativeFolder(root, dir));
 
                     // Only a transient failure at the root marks the whole listing as retryable. A
                     // failing subfolder is recorded as unreadable and the walk goes on.
@@ -1185,10 +1163,7 @@ public static class FileMirror
                     continue;
                 }
 
-                if (unreadable is not null)
-                {
-                    unreadable.Add(RelativeFolder(root, dir));
-                }
+                unreadable?.Add(RelativeFolder(root, dir));
 
                 if (SameDirectory(dir, root) && IsTransient(ex))
                 {

@@ -3,13 +3,13 @@ namespace CybeVo.Infrastructure.Engine;
 /// <summary>Direction of a file sync mapping. Only meaningful for file-sync rules.</summary>
 public enum SyncMode
 {
-    /// <summary>Source → destination only; destination extras are deleted (one-way backup).</summary>
+    /// <summary>Source → destination only; new and changed files are copied, nothing is deleted.</summary>
     Mirror,
-    /// <summary>Real-time best-effort mirroring of source → destination.</summary>
+    /// <summary>Source → destination like Mirror, then destination files the source lacks are deleted.</summary>
     Echo,
     /// <summary>Bidirectional sync with per-path conflict resolution.</summary>
     TwoWay,
-    /// <summary>Union merge: source → destination; destination extras are never deleted, and a newer
-    /// destination copy wins on conflict — so several machines can contribute to one share.</summary>
+    /// <summary>Union merge: the listed files and folders go source → destination; destination extras
+    /// are never deleted — so several machines can contribute to one share.</summary>
     Contribute,
 }

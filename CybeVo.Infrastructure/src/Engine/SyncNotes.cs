@@ -87,7 +87,7 @@ public static class SyncNotes
             string only = group.First();
             // A single file ranks with unreadable paths at 1. A folder of n files ranks n, so a
             // 12-file folder sorts above a 3-file one.
-            candidates.Add((n == 1 ? 1 : n, n == 1
+            candidates.Add((n, n == 1
                 ? $"could not copy: {only}"
                 : $"could not copy {n:N0} files in {group.Key}"));
         }
