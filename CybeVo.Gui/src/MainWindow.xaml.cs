@@ -88,8 +88,8 @@ public partial class MainWindow : Window
         // Centring is done in device-independent units. For example, at 150 % a 2880-pixel-wide
         // area is 1920 units, and an 800-unit window gets Left 560. Max keeps a window larger than
         // the area at the area's left or top edge.
-        Left = located.X + System.Math.Max(0, (far.X - located.X - width) / 2);
-        Top = located.Y + System.Math.Max(0, (far.Y - located.Y - height) / 2);
+        Left = located.X + Math.Max(0, (far.X - located.X - width) / 2);
+        Top = located.Y + Math.Max(0, (far.Y - located.Y - height) / 2);
         Topmost = true;
         Activate();
         Topmost = false;
@@ -185,8 +185,8 @@ public partial class MainWindow : Window
         var root = document.RootElement.Clone();
         Dispatcher.BeginInvoke(() =>
         {
-            // A missing or non-string "op" still applies the page's fields and ends in QueueState,
-            // since "" is not "ready" and falls to the default branch.
+            // A missing or null "op" still applies the page's fields and ends in QueueState,
+            // since it is not "ready" and falls to the default branch.
             var op = root.TryGetProperty("op", out var element) ? element.GetString() : "";
             // Every message but ready carries the page's fields.
             if (op != "ready") ApplyFields(root);
@@ -362,9 +362,9 @@ public partial class MainWindow : Window
                     _jobs.NewContributeNote = Text(root, "contributeNote");
                     if (Enum.TryParse<JobKind>(Text(root, "kind"), true, out var jobKind))
                         _jobs.NewKind = jobKind;
-                    if (Enum.TryParse<CybeVo.Infrastructure.Engine.SyncMode>(Text(root, "syncMode"), true, out var syncMode))
+                    if (Enum.TryParse<SyncMode>(Text(root, "syncMode"), true, out var syncMode))
                         _jobs.NewSyncMode = syncMode;
-                    if (Enum.TryParse<CybeVo.Infrastructure.Engine.ConflictPolicy>(Text(root, "conflictPolicy"), true, out var conflictPolicy))
+                    if (Enum.TryParse<ConflictPolicy>(Text(root, "conflictPolicy"), true, out var conflictPolicy))
                         _jobs.NewConflictPolicy = conflictPolicy;
                     if (Bool(root, "verify") is { } verify)
                         _jobs.NewVerifyAfterBackup = verify;
@@ -374,7 +374,7 @@ public partial class MainWindow : Window
                     _jobs.NewEchoAcknowledged = Bool(root, "echoAck") == true;
                     // Read before AddJob, so the note and the passphrase key come from the values
                     // the page sent, whatever AddJob does to the New fields afterwards.
-                    var scheduled = _jobs.NewKind == JobKind.Backup && _jobs.NewUseVss;
+                    var usesVss = _jobs.NewKind == JobKind.Backup && _jobs.NewUseVss;
                     var destination = _jobs.NewTarget;
                     _jobs.AddJob();
                     // Success is recognised only by this exact status text. Any other wording
@@ -407,7 +407,7 @@ public partial class MainWindow : Window
                     }
                     PostJobs(openEditor: false);   // one refill with the saved job
                     // The administrator note is shown only for backup jobs that use VSS.
-                    _viewModel.Report(scheduled ? JobScheduleNote() : _jobs.Status);
+                    _viewModel.Report(usesVss ? JobScheduleNote() : _jobs.Status);
                     break;
                 case "removeJob":
                     _jobs.Reload();                                   // work from the real list
