@@ -3,13 +3,13 @@ using System.Globalization;
 namespace CybeVo.Infrastructure;
 public static class LocalClock
 {
-    private static readonly CultureInfo Clock = CultureInfo.InvariantCulture;
+    private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     public static string Format(DateTime instant)
     {
         // Unspecified kinds are treated as UTC before converting to local time.
         var local = instant.Kind == DateTimeKind.Local ? instant : DateTime.SpecifyKind(instant, DateTimeKind.Utc).ToLocalTime();
-        return local.ToString("yyyy-MM-dd h:mm tt", Clock);
+        return local.ToString("yyyy-MM-dd h:mm tt", Invariant);
     }
 
     public static string TimeOfDay(int minutesPastMidnight)

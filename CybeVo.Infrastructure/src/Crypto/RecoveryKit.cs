@@ -17,8 +17,8 @@ public static class RecoveryKit
     {
         // Trailing separators are removed first, so "E:\Backups\Repo\" yields "Repo" rather than
         // an empty name.
-        var name = System.IO.Path.GetFileName(repositoryRoot.TrimEnd(
-            System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar));
+        var name = Path.GetFileName(repositoryRoot.TrimEnd(
+            Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
 
         var sb = new StringBuilder();
         sb.AppendLine("CYBEVO — RECOVERY KIT");

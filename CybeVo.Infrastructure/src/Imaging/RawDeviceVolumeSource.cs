@@ -66,7 +66,7 @@ public sealed class RawDeviceVolumeSource : IVolumeSource
             if (_position >= length || count == 0) return 0;
             var start = _position - _position % SectorSize;
             var skip = (int)(_position - start);
-            var size = Imaging.BlockMath.AlignBlockSize(skip + count, SectorSize);
+            var size = BlockMath.AlignBlockSize(skip + count, SectorSize);
             var block = new byte[size];
             var got = RandomAccess.Read(handle, block, start);
             var n = (int)Math.Min(Math.Min(count, got - skip), length - _position);

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using CybeVo.Core;
+using CybeVo.Core.Abstractions;
 using CybeVo.Core.Model;
 using CybeVo.Infrastructure.Catalog;
 using CybeVo.Infrastructure.Chunking;
@@ -32,7 +33,7 @@ public sealed class BackupRepository
     static readonly byte[] Canary = System.Text.Encoding.UTF8.GetBytes("cybevo-canary-v1");
     static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = true };
 
-    readonly CybeVo.Core.Abstractions.IChunkStore _store;
+    readonly IChunkStore _store;
     readonly FileSystemChunkStore _packStore;
 
     /// <summary>
@@ -80,7 +81,7 @@ public sealed class BackupRepository
             {
                 var label = new DriveResolver().Describe(full).VolumeLabel;
                 if (!string.IsNullOrWhiteSpace(label))
-                    return SanitizeName(label!);
+                    return SanitizeName(label);
             }
             catch { }
 
@@ -167,29 +168,29 @@ public sealed class BackupRepository
 
     public bool HasKey { get; }
 
-    public CybeVo.Core.Abstractions.ICatalog Catalog { get; }
+    public ICatalog Catalog { get; }
 
-    public CybeVo.Core.Abstractions.IBackupEngine Backup { get; }
+    public IBackupEngine Backup { get; }
 
-    public CybeVo.Core.Abstractions.IRestoreEngine Restore { get; }
+    public IRestoreEngine Restore { get; }
 
-    public CybeVo.Core.Abstractions.IVerifier Verifier { get; }
+    public IVerifier Verifier { get; }
 
-    public CybeVo.Core.Abstractions.IImageEngine ImageBackup { get; }
+    public IImageEngine ImageBackup { get; }
 
-    public CybeVo.Core.Abstractions.IImageCatalog Images { get; }
+    public IImageCatalog Images { get; }
 
     BackupRepository(
         string root,
         bool isEncrypted,
         bool hasKey,
-        CybeVo.Core.Abstractions.ICatalog catalog,
-        CybeVo.Core.Abstractions.IBackupEngine backup,
-        CybeVo.Core.Abstractions.IRestoreEngine restore,
-        CybeVo.Core.Abstractions.IVerifier verifier,
-        CybeVo.Core.Abstractions.IImageEngine imageBackup,
-        CybeVo.Core.Abstractions.IImageCatalog images,
-        CybeVo.Core.Abstractions.IChunkStore store,
+        ICatalog catalog,
+        IBackupEngine backup,
+        IRestoreEngine restore,
+        IVerifier verifier,
+        IImageEngine imageBackup,
+        IImageCatalog images,
+        IChunkStore store,
         FileSystemChunkStore packStore)
     {
         Root = root;
@@ -296,7 +297,7 @@ public sealed class BackupRepository
             string? salt = null, canary = null;
             // Stored in repo.json, and later opens derive with the stored count, so changing this
             // only affects sets created afterwards.
-            var iterations = 200_000;
+            var iterations = PassphraseKeyDeriver.DefaultIterations;
             if (encrypted)
             {
                 var saltBytes = PassphraseKeyDeriver.NewSalt();
@@ -311,7 +312,7 @@ public sealed class BackupRepository
             File.WriteAllText(configPath, JsonSerializer.Serialize(config, Json));
         }
 
-        CybeVo.Core.Abstractions.IEncryptor? encryptor = null;
+        IEncryptor? encryptor = null;
         // An encrypted set opened without a passphrase gets no encryptor, so it falls to
         // LockedChunkStore below and HasKey stays false.
         if (config.Encrypted && !string.IsNullOrEmpty(passphrase))
@@ -337,7 +338,7 @@ public sealed class BackupRepository
         var fileStore = new FileSystemChunkStore(Path.Combine(root, "chunks"));
         // Unencrypted sets get compression with a null encryptor, and encrypted sets get
         // compression plus encryption when a key was derived; otherwise the locked store.
-        CybeVo.Core.Abstractions.IChunkStore store =
+        IChunkStore store =
             !config.Encrypted || encryptor is not null ? new TransformingChunkStore(fileStore, new DeflateCompressor(), encryptor) :
             new LockedChunkStore(fileStore);
         var catalog = new JsonCatalog(Path.Combine(root, "snapshots"));
@@ -345,8 +346,8 @@ public sealed class BackupRepository
         var images = new JsonImageCatalog(Path.Combine(root, "images"));
 
         return new BackupRepository(root, config.Encrypted, encryptor is not null, catalog,
-            new CybeVo.Infrastructure.Engine.BackupEngine(store, new FixedSizeChunker(), hasher, catalog),
-            new CybeVo.Infrastructure.Engine.RestoreEngine(store, catalog),
+            new BackupEngine(store, new FixedSizeChunker(), hasher, catalog),
+            new RestoreEngine(store, catalog),
             new CybeVo.Infrastructure.Engine.Verifier(store, hasher, catalog),
             new ImageEngine(store, new FixedSizeChunker(), hasher, images),
             images,

@@ -39,7 +39,7 @@ public sealed class BackupJob
     // Sync-only: what to do when the two sides changed the same file.
     public ConflictPolicy ConflictPolicy { get; set; }
 
-    // Sync-only, Contribute mode: the path under Source to send up to Target.
+    // Sync-only, Contribute mode: the paths under Source (one per line) to send up to Target.
     public string ContributePaths { get; set; }
 
     // Sync-only, Contribute mode: a short note to include in the manifest.
@@ -57,8 +57,8 @@ public sealed class BackupJob
     public bool UseVss { get; set; } = false;
 
     // Exactly when this job runs (Hourly / DailyAt / WeeklyOn), in this
-    // machine's local time. Null means an interval of IntervalMinutes:
-    // every job the build before this one wrote still works untouched.
+    // machine's local time. Null means an interval of IntervalMinutes,
+    // so a job saved without a Schedule keeps working.
     public JobSchedule? Schedule { get; set; }
 
     /// <summary>
@@ -76,7 +76,7 @@ public sealed class BackupJob
     public DateTime NextRunUtc(DateTime nowUtc)
         => EffectiveSchedule.NextRunUtc(LastRunUtc, nowUtc);
 
-    // Backwards-compat for callers that want the interval form.
+    // The interval form, which ignores Schedule.
     public DateTime NextRunUtc()
     {
         // This overload always uses the interval form and ignores Schedule. A never-run job gives

@@ -14,8 +14,8 @@ namespace CybeVo.Infrastructure.Scheduling;
 // back. Designed to be called from a Windows Service on a timer
 // (typical interval: 60 seconds).
 //
-// The design: the scheduler does not own a Timer. The service owns a
-// Timer and calls Tick() on a cadence. That keeps the service
+// The design: the scheduler does not own a Timer. The service owns the
+// cadence and calls RunDue() on each pass. That keeps the service
 // responsive to JobStore edits (add a job in the UI and it runs on
 // the next tick) without needing a file watcher.
 //
@@ -154,30 +154,30 @@ public sealed class BackupScheduler
                             }
                             catch (Exception) { /* no service / no space: direct read */ }
                         }
-                        var r = repo.Backup.Backup(job.Source, options);
+                        var backupResult = repo.Backup.Backup(job.Source, options);
                         // The skip log is written only when something was skipped.
-                        if (r.Skips.Count > 0)
-                            SkipLog.Write(repo.Root, r.SnapshotId, r.Skips);
+                        if (backupResult.Skips.Count > 0)
+                            SkipLog.Write(repo.Root, backupResult.SnapshotId, backupResult.Skips);
 
                         // The result is added before verify runs. A later verify failure therefore
                         // leaves both this result and a success row in place.
-                        results.Add(r);
+                        results.Add(backupResult);
                         _history.Append(new RunRecord(
                             JobName: job.Name,
                             StartedUtc: started,
                             FinishedUtc: started.Add(sw.Elapsed),
                             Ok: true,
-                            SnapshotId: r.SnapshotId,
-                            FilesScanned: r.FilesConsidered,
-                            FilesChanged: r.FilesChanged,
-                            BytesStored: r.BytesStored,
-                            Skipped: r.Skipped,
+                            SnapshotId: backupResult.SnapshotId,
+                            FilesScanned: backupResult.FilesConsidered,
+                            FilesChanged: backupResult.FilesChanged,
+                            BytesStored: backupResult.BytesStored,
+                            Skipped: backupResult.Skipped,
                             Error: null));
 
                         if (job.VerifyAfterBackup)
                         {
                             // Only the snapshot just written is verified.
-                            var report = repo.Verifier.Verify(r.SnapshotId);
+                            var report = repo.Verifier.Verify(backupResult.SnapshotId);
                             if (!report.Ok)
                             {
                                 // A failed verify is not a failed backup:
@@ -189,7 +189,7 @@ public sealed class BackupScheduler
                                     StartedUtc: nowUtc,
                                     FinishedUtc: nowUtc.Add(sw.Elapsed),
                                     Ok: false,
-                                    SnapshotId: r.SnapshotId,
+                                    SnapshotId: backupResult.SnapshotId,
                                     FilesScanned: report.ChunksChecked,
                                     FilesChanged: 0,
                                     BytesStored: 0,
@@ -226,8 +226,8 @@ public sealed class BackupScheduler
                     Skipped: 0,
                     Error: ex.Message);
                 _history.Append(failure);
-                // The scheduler's contract is unchanged: a failure never
-                // propagates to its caller. Now it also never goes unnoticed.
+                // A failure never propagates to the caller; the notifier
+                // reports it.
                 try { _notifier.NotifyFailure(failure); }
                 catch { /* a notification must never decide a run */ }
                 // never propagate: a failure in one job must not break the others
@@ -260,7 +260,7 @@ public sealed class BackupScheduler
     /// </summary>
     private string? ResolvePassphrase(BackupJob job)
     {
-        // 1. Env var, if set. This keeps the existing scheduled-job contract
+        // Env var, if set. This keeps the existing scheduled-job contract
         // and makes CI or one-shot task-runner use deterministic.
         if (!string.IsNullOrEmpty(job.PassphraseEnvVar))
         {

@@ -2,8 +2,8 @@ namespace CybeVo.Infrastructure.Scheduling;
 
 /// <summary>
 /// Out-of-band alerting channel for a failed job — lets the daemon warn the operator without a GUI polling.
-/// Failures never escape a notifier: it's called after the run record is saved, so a notification problem
-/// can't disturb the job bookkeeping.
+/// The scheduler swallows a notifier's failures: it's called after the run record is saved, so a
+/// notification problem can't disturb the job bookkeeping.
 /// </summary>
 public interface INotifier
 {

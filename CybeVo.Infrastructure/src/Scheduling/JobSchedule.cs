@@ -66,13 +66,13 @@ public sealed record JobSchedule(
     // One line for the job list and the Home card.
     public string Describe()
     {
-        var @at = Clock(TimeOfDayMinutes);
+        var at = Clock(TimeOfDayMinutes);
         return Kind switch
         {
             ScheduleKind.Interval => $"Every {Math.Max(1, IntervalMinutes)} min",
             ScheduleKind.Hourly   => "Hourly",
-            ScheduleKind.DailyAt  => $"Daily at {@at}",
-            ScheduleKind.WeeklyOn => $"Weekly on {WeekdayList()} at {@at}",
+            ScheduleKind.DailyAt  => $"Daily at {at}",
+            ScheduleKind.WeeklyOn => $"Weekly on {WeekdayList()} at {at}",
             _ => $"Every {Math.Max(1, IntervalMinutes)} min",
         };
     }
@@ -106,7 +106,7 @@ public sealed record JobSchedule(
     private string WeekdayList()
     {
         // Follows .NET's numbering, which starts on Sunday.
-        var names = new System.Collections.Generic.List<string>();
+        var names = new List<string>();
         for (var d = 0; d < 7; d++)
             if (DaySelected((DayOfWeek)d)) names.Add(DayNames[d]);
         return names.Count == 0 ? "no days" : string.Join(", ", names);

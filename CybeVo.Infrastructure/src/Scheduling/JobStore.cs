@@ -11,12 +11,12 @@ namespace CybeVo.Infrastructure.Scheduling;
 //
 // File layout:
 // [
-//  {"name": "Documents -> local",
-//   "source": "C:/Documents",
-//   "target": "D:/MirroredDisk/docs.vbk",
-//   "intervalMinutes": 1440,
-//   "passphraseEnvVar": "CYBEVO_PASS",
-//   "lastRunUtc": "2026-07-07T10:00:00Z"}
+//  {"Name": "Documents -> local",
+//   "Source": "C:/Documents",
+//   "Target": "D:/MirroredDisk",
+//   "IntervalMinutes": 1440,
+//   "PassphraseEnvVar": "CYBEVO_PASS",
+//   "LastRunUtc": "2026-07-07T10:00:00Z"}
 // ]
 public sealed class JobStore
 {
@@ -25,7 +25,7 @@ public sealed class JobStore
 
     public static string DefaultJobsPath()
         => Path.Combine(
-               System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
+               Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                "CybeVo", "jobs.json");
 
     public JobStore(string file)

@@ -14,10 +14,10 @@ public enum ScheduleKind
 {
     /// <summary>Every <c>intervalMinutes</c>, counted from the last run.</summary>
     Interval,
-    /// <summary>Every hour, at minute <c>:mm</c>.</summary>
+    /// <summary>One hour after the last run.</summary>
     Hourly,
     /// <summary>Every day at <c>hh:mm</c> (local time).</summary>
     DailyAt,
-    /// <summary>Once a week, on the listed weekdays, at <c>hh:mm</c> (local time).</summary>
+    /// <summary>On each listed weekday, at <c>hh:mm</c> (local time).</summary>
     WeeklyOn,
 }

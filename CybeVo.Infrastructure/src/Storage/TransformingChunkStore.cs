@@ -24,8 +24,8 @@ public sealed class TransformingChunkStore : IChunkStore
 
     public void Put(string hash, ReadOnlySpan<byte> data)
     {
-        var packed = _compressor.Compress(data);
-        _inner.Put(hash, _encryptor is null ? packed : _encryptor.Encrypt(packed));
+        var compressed = _compressor.Compress(data);
+        _inner.Put(hash, _encryptor is null ? compressed : _encryptor.Encrypt(compressed));
     }
 
     public byte[] Get(string hash)

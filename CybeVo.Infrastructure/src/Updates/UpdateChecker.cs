@@ -40,7 +40,7 @@ public static class UpdateChecker
     private static int[] Parts(string? version)
     {
         if (string.IsNullOrWhiteSpace(version)) return [0];
-        var core = version!.Trim().TrimStart('v', 'V').Split('-', '+')[0];
+        var core = version.Trim().TrimStart('v', 'V').Split('-', '+')[0];
         return core.Split('.').Select(p => int.TryParse(p, out var n) ? n : 0).ToArray();
     }
 

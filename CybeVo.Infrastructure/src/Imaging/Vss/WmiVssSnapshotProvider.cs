@@ -107,7 +107,7 @@ public sealed class WmiVssSnapshotProvider : IVssSnapshotProvider
         {
             // Failures are swallowed; a shadow already gone is left alone, so a second Dispose
             // does nothing.
-            try { WmiVssSnapshotProvider.RunPowerShell(WmiVssSnapshotProvider.DeleteScript(_shadowId)); }
+            try { RunPowerShell(DeleteScript(_shadowId)); }
             catch { /* best-effort — a leaked shadow is job hygiene, not an error */ }
         }
     }
