@@ -156,7 +156,7 @@ public sealed class ArchiveExplorer
         // The trailing slash keeps folder "doc" from matching files under "docs/".
         var prefix = _folder.Length == 0 ? "" : _folder + "/";
         var folders = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        var folderPaths = new List<string>();
+        var folderNames = new List<string>();
         var files = new List<ArchiveFileRow>();
         var fileCount = 0;
         foreach (var file in _index)
@@ -191,13 +191,13 @@ public sealed class ArchiveExplorer
                 folders[name] = 1;
                 // The first spelling seen is kept; the case-insensitive dictionary merges "Photos"
                 // and "photos".
-                folderPaths.Add(name);
+                folderNames.Add(name);
             }
         }
 
-        folderPaths.Sort(StringComparer.OrdinalIgnoreCase);
+        folderNames.Sort(StringComparer.OrdinalIgnoreCase);
         var folderRows = new List<ArchiveFolderRow>();
-        foreach (var name in folderPaths)
+        foreach (var name in folderNames)
         {
             // Folders fill the page first.
             if (folderRows.Count >= PageSize) { break; }
@@ -213,11 +213,11 @@ public sealed class ArchiveExplorer
         }
 
         // Example: 230 subfolders and 40 files hide 30 folders plus all 40 files, so 70.
-        var hidden = Math.Max(0, folderPaths.Count - folderRows.Count)
+        var hidden = Math.Max(0, folderNames.Count - folderRows.Count)
             + Math.Max(0, fileCount - files.Count);
         var place = _folder.Length == 0 ? "the top folder" : _folder;
         // Only direct subfolders and direct files count here, not files deeper down.
-        var here = folderPaths.Count + fileCount;
+        var here = folderNames.Count + fileCount;
         Note = hidden > 0
             ? $"Showing {folderRows.Count + files.Count:N0} of {here:N0} in {place}. Search to narrow."
             : $"{here:N0} in {place}.";

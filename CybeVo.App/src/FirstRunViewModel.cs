@@ -14,7 +14,7 @@ namespace CybeVo.App;
 /// </summary>
 public sealed class FirstRunViewModel : ViewModelBase
 {
-    private readonly SettingsStore _settings;
+    private readonly SettingsStore _settingsStore;
     private bool _encryptEnabled;
     private string _source = "";
     private string _destination = "";
@@ -22,7 +22,7 @@ public sealed class FirstRunViewModel : ViewModelBase
 
     public FirstRunViewModel(SettingsStore? settings = null)
     {
-        _settings = settings ?? new SettingsStore();
+        _settingsStore = settings ?? new SettingsStore();
     }
 
     public string Source
@@ -62,7 +62,7 @@ public sealed class FirstRunViewModel : ViewModelBase
         get
         {
             // Read fresh on every get, so it reflects a Skip or Complete saved since.
-            var settings = _settings.Load();
+            var settings = _settingsStore.Load();
             if (settings.SetupSkipped)
             {
                 return false;
@@ -134,7 +134,7 @@ public sealed class FirstRunViewModel : ViewModelBase
     public void Skip()
     {
         // Loading first keeps every other saved setting intact.
-        _settings.Save(_settings.Load() with { SetupSkipped = true });
+        _settingsStore.Save(_settingsStore.Load() with { SetupSkipped = true });
     }
 
     /// <summary>
@@ -156,7 +156,7 @@ public sealed class FirstRunViewModel : ViewModelBase
         }
 
         // The record copy keeps all fields not named here as loaded.
-        var settings = _settings.Load() with
+        var settings = _settingsStore.Load() with
         {
             LastSource = Source,
             LastTarget = Destination,
@@ -164,10 +164,10 @@ public sealed class FirstRunViewModel : ViewModelBase
             FileTarget = Destination,
             EncryptEnabled = EncryptEnabled
         };
-        settings = settings.WithRecentSource(Source, 8).WithRecentTarget(Destination, 8);
+        settings = settings.WithRecentSource(Source, AppSettings.DefaultMaxRecent).WithRecentTarget(Destination, AppSettings.DefaultMaxRecent);
         // Settings are saved before the job store is touched, so a failing job save leaves them
         // saved without a job.
-        _settings.Save(settings);
+        _settingsStore.Save(settings);
 
         var job = new BackupJob
         {

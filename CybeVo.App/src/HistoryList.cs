@@ -113,7 +113,7 @@ public static class HistoryList
             "verify" => "Verify",
             "sync" => "Sync",
             "restore-browser" => "Pick files",
-            _ => string.IsNullOrWhiteSpace(task) ? "" : task!,
+            _ => string.IsNullOrWhiteSpace(task) ? "" : task,
         };
     }
 

@@ -54,10 +54,7 @@ public sealed class JobsViewModel : ViewModelBase
         // schedules.
         _store = store ?? new JobStore(DefaultJobsPath());
         // No notifier, because running due work from the UI should not push desktop toasts.
-        _scheduler = scheduler ?? new BackupScheduler(
-            _store,
-            null,
-            null, null, null, null);
+        _scheduler = scheduler ?? new BackupScheduler(_store);
 
         // Add follows CanAdd, Remove needs a selection, and running due work or reloading is
         // always enabled.
@@ -139,7 +136,7 @@ public sealed class JobsViewModel : ViewModelBase
     // Only meaningful for a two-way job.
     public ConflictPolicy NewConflictPolicy { get => _newConflictPolicy; set => Set(ref _newConflictPolicy, value); }
 
-    // Copy check after each run that wrote something; on it re-reads every destination file, so it is opt-in.
+    // Backup jobs only: verify the snapshot just written after each run; it re-reads every chunk, so it is opt-in.
     public bool NewVerifyAfterBackup { get => _newVerifyAfterBackup; set => Set(ref _newVerifyAfterBackup, value); }
 
     // Snapshot-based copy, off by default; only kept for file backups.
@@ -205,9 +202,9 @@ public sealed class JobsViewModel : ViewModelBase
         }
     }
 
-    public static System.Array JobKinds => System.Enum.GetValues(typeof(JobKind));
-    public static System.Array SyncModes => System.Enum.GetValues(typeof(SyncMode));
-    public static System.Array ConflictPolicies => System.Enum.GetValues(typeof(ConflictPolicy));
+    public static Array JobKinds => Enum.GetValues(typeof(JobKind));
+    public static Array SyncModes => Enum.GetValues(typeof(SyncMode));
+    public static Array ConflictPolicies => Enum.GetValues(typeof(ConflictPolicy));
 
     private string _status = "";
     /// <summary>Outcome line for the last add/remove/run-due action.</summary>
@@ -343,13 +340,13 @@ public sealed class JobsViewModel : ViewModelBase
             }
 
             // Reload comes after the pass, so the list reflects what the pass just wrote.
-            var results = _scheduler.RunDue(System.DateTime.UtcNow);
+            var results = _scheduler.RunDue(DateTime.UtcNow);
             Reload();
             Status = results.Count == 0
                 ? "No jobs were due."
                 : $"Ran {results.Count} job(s); {results.Sum(r => r.FilesConsidered)} file(s) processed.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Any failure ends up in the status line instead of escaping the command.
             Status = "Error: " + ex.Message;

@@ -23,19 +23,19 @@ public static class FolderPath
         }
 
         // Fold '/' to '\' so that 'C:/a' and 'C:\a' name the same folder.
-        var t = path.Trim().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+        var normalized = path.Trim().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
         // A bare drive letter (C:) gets its separator, so 'C:' and 'C:\'
         // normalize to the same folder.
-        if (t.Length == 2 && t[1] == ':')
+        if (normalized.Length == 2 && normalized[1] == ':')
         {
-            t += Path.DirectorySeparatorChar;
+            normalized += Path.DirectorySeparatorChar;
         }
         // A drive root ('C:\') keeps its trailing separator.
-        if (IsDriveRoot(t))
+        if (IsDriveRoot(normalized))
         {
-            return t;
+            return normalized;
         }
-        return t.TrimEnd(Path.DirectorySeparatorChar);
+        return normalized.TrimEnd(Path.DirectorySeparatorChar);
     }
 
     /// <summary>True when both paths name the same folder.</summary>

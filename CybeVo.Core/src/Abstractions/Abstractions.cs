@@ -93,8 +93,7 @@ public interface IImageEngine
     VolumeImageResult Image(IVolumeSource source, CancellationToken cancellationToken = default, IProgress<long>? progress = null);
 
     /// <summary>
-    /// Unlike the other methods, progress follows the cancellation token, so named arguments avoid
-    /// mistakes.
+    /// As in Image, progress follows the cancellation token, so named arguments avoid mistakes.
     /// </summary>
     void RestoreImage(string imageId, IVolumeTarget target, CancellationToken cancellationToken = default, IProgress<long>? progress = null);
 }

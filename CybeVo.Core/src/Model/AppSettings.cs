@@ -115,22 +115,22 @@ public sealed record AppSettings
     {
         // List members are stored normalized: the same folder written with a
         // trailing separator or a different case is still one folder.
-        var list2 = new List<string> { FolderPath.Normalize(item) };
+        var promoted = new List<string> { FolderPath.Normalize(item) };
         // Only entries naming the same folder as the new item are dropped, and the rest keep their
         // order. For example, ['D:\b','E:\c'] promoting 'e:\c\' gives ['e:\c','D:\b'].
         foreach (var x in list)
         {
             if (!FolderPath.Same(x, item))
             {
-                list2.Add(FolderPath.Normalize(x));
+                promoted.Add(FolderPath.Normalize(x));
             }
         }
         // A negative max makes RemoveRange throw. A max of 0 empties the list, dropping even the
         // new item.
-        if (list2.Count > max)
+        if (promoted.Count > max)
         {
-            list2.RemoveRange(max, list2.Count - max);
+            promoted.RemoveRange(max, promoted.Count - max);
         }
-        return list2;
+        return promoted;
     }
 }

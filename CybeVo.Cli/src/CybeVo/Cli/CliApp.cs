@@ -122,8 +122,8 @@ public static class CliApp
         if (options.ContainsKey("recapture"))
         {
             // Three passes is the default. An unparsable --recapture-passes leaves it at 3, and a
-            // parsed value is passed on unchanged.
-            var passes = 3;
+            // parsed value is passed to WithRecapture, which clamps it to 0-3.
+            var passes = BackupOptions.MaxRecapturePasses;
             if (options.TryGetValue("recapture-passes", out var passesArg) && int.TryParse(passesArg, out var p))
                 passes = p;
             backupOptions = backupOptions.WithRecapture(passes, repo.Root);
@@ -610,7 +610,7 @@ public static class CliApp
         }
     }
 
-    private static bool RequiresKey(Infrastructure.Repository.BackupRepository repo, TextWriter error, string command)
+    private static bool RequiresKey(BackupRepository repo, TextWriter error, string command)
     {
         // An unencrypted repository never needs a key, whatever --password holds. A true return
         // tells the caller to exit 1.
