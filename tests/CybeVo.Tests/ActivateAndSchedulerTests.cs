@@ -67,9 +67,16 @@ public class ActivateAndSchedulerTests : IDisposable
             RedirectStandardError = true,
         })!;
         var history = new RunHistoryStore(_dir["state/run-history.json"]);
+        bool Done()
+        {
+            // The service rewrites both files in place, so a read can meet a half-written file;
+            // the jobs file is saved last, after both history rows.
+            try { return history.List().Count == 2 && new JobStore(jobs).Load().All(j => j.LastRunUtc != null); }
+            catch (Exception e) when (e is JsonException or IOException) { return false; }
+        }
         try
         {
-            for (var i = 0; i < 300 && history.List().Count < 2; i++)
+            for (var i = 0; i < 300 && !Done(); i++)
                 await Task.Delay(100);
         }
         finally
